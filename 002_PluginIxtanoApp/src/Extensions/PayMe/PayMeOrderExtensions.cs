@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Clients.Ixtano.Models;
+using Clients.PayMe.Enums;
+using Clients.PayMe.Models;
+using Plugin.Ixtano.App.Exceptions;
+using Plugin.Ixtano.App.Module;
+using Resto.Front.Api.Data.Orders;
+using Serilog;
+
+namespace Plugin.Ixtano.App.Extensions.PayMe
+{
+    public static class PayMeOrderExtensions
+    {
+        public static bool CanPayMeFiscalize(this IOrder order)
+        {
+            try
+            {
+                order.ToDetail(receiptType: ReceiptType.Sell);
+                return true;
+            }
+            catch (FiscalizationException)
+            {
+                return false;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(exception: ex, messageTemplate: ex.Message);
+                return false;
+            }
+        }
+
+        public static ReceiptDetail ToDetail(this IOrder order, ReceiptType receiptType)
+        {
+            var items = (order
+                    .Items
+                    .SelectMany(RootItemToReceiptItem))
+                .ToList();
+
+            var detail = new ReceiptDetail
+            {
+                ReceiptType = receiptType,
+                Items = items
+            };
+
+            return detail;
+        }
+
+        private static ReceiptItem ProductToReceiptItem(Guid productId, decimal resultSum, decimal? taxPercent,
+            decimal amount)
+        {
+            try
+            {
+                var product = PluginContext
+                    .MenuItemsClient
+                    .GetProduct(productId);
+                if (product == null)
+                    throw new FiscalizationException();
+
+                var vatPercent = taxPercent != null ? taxPercent.Value.TryToUInt32Parse() : 0;
+
+                var item = new ReceiptItem
+                {
+                    Code = product.Ikpu,
+                    Count = amount.TryToUInt32Parse(),
+                    Title = product.Name,
+                    Units = product.Units.TryToUlongParse(),
+                    PackageCode = product.PackageCode,
+                    Price = (resultSum * 100).TryToUInt32Parse(),
+                    VatPercent = vatPercent
+                };
+
+                return item;
+            }
+            catch (FiscalizationException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(exception: ex, messageTemplate: ex.Message);
+                return null;
+            }
+        }
+
+        private static ReceiptItem ModifierItemToReceiptItem(IOrderModifierItem item)
+        {
+            return ProductToReceiptItem(
+                productId: item.Product.Id,
+                resultSum: item.ResultSum,
+                taxPercent: item.Product.TaxPercent,
+                amount: item.Amount);
+        }
+
+        private static IEnumerable<ReceiptItem> ProductItemToReceiptItem(IOrderProductItem productItem)
+        {
+            var items = productItem
+                .AssignedModifiers
+                .Select(ModifierItemToReceiptItem);
+
+            var result = new List<ReceiptItem>
+                {
+                    ProductToReceiptItem(
+                        productId: productItem.Product.Id,
+                        resultSum: productItem.ResultSum,
+                        taxPercent: productItem.Product.TaxPercent,
+                        amount: productItem.Amount)
+                }
+                .Union(items)
+                .AsEnumerable();
+
+            return result;
+        }
+
+        private static IEnumerable<ReceiptItem> CompoundItemToReceiptItem(IOrderCompoundItem compoundItem)
+        {
+            var primaryComponentMods = compoundItem
+                .PrimaryComponent
+                .Modifiers
+                .Select(ModifierItemToReceiptItem);
+            var secondaryComponentMods = compoundItem
+                .SecondaryComponent
+                .Modifiers
+                .Select(ModifierItemToReceiptItem);
+
+            var items = compoundItem
+                .CommonModifiers
+                .Select(ModifierItemToReceiptItem)
+                .Union(primaryComponentMods)
+                .Union(secondaryComponentMods);
+
+            var result = new List<ReceiptItem>
+                {
+                    ProductToReceiptItem(
+                        productId: compoundItem.PrimaryComponent.Product.Id,
+                        resultSum: compoundItem.PrimaryComponent.ResultSum,
+                        taxPercent: compoundItem.PrimaryComponent.Product.TaxPercent,
+                        amount: compoundItem.Amount),
+                    ProductToReceiptItem(
+                        productId: compoundItem.SecondaryComponent.Product.Id,
+                        resultSum: compoundItem.SecondaryComponent.ResultSum,
+                        taxPercent: compoundItem.SecondaryComponent.Product.TaxPercent,
+                        amount: compoundItem.Amount)
+                }
+                .Union(items)
+                .AsEnumerable();
+            return result;
+        }
+
+        private static IEnumerable<ReceiptItem> ServiceItemToReceiptItem(IOrderServiceItem serviceItem)
+        {
+            var result =
+                new List<ReceiptItem>
+                    {
+                        ProductToReceiptItem(
+                            productId: serviceItem.Service.Id,
+                            resultSum: serviceItem.ResultSum,
+                            taxPercent: serviceItem.Service.TaxPercent,
+                            amount: 1)
+                    }
+                    .AsEnumerable();
+            return result;
+        }
+
+        private static IEnumerable<ReceiptItem> RootItemToReceiptItem(IOrderRootItem orderItem)
+        {
+            try
+            {
+                switch (orderItem)
+                {
+                    case IOrderProductItem productItem:
+                    {
+                        var result = ProductItemToReceiptItem(productItem);
+                        return result;
+                    }
+
+                    case IOrderCompoundItem compoundItem:
+                    {
+                        var result = CompoundItemToReceiptItem(compoundItem);
+                        return result;
+                    }
+
+                    case IOrderServiceItem serviceItem:
+                    {
+                        var result = ServiceItemToReceiptItem(serviceItem);
+                        return result;
+                    }
+
+                    default:
+                        Log.Warning(messageTemplate: "Был обнаружен необработанный наследник IOrderRootItem: {Type}",
+                            orderItem.GetType());
+                        return Enumerable.Empty<ReceiptItem>();
+                }
+            }
+            catch (FiscalizationException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(exception: ex, messageTemplate: ex.Message);
+                return Enumerable.Empty<ReceiptItem>();
+            }
+        }
+    }
+}
