@@ -1,8 +1,8 @@
 /*
- * Adds two buttons to the plugins menu, each opening a configurator view for PayMe or Click
- * through the plugin's view session. Each view gets the view manager supplied by the button
- * callback; the receipt printer argument is ignored. Both registrations are kept in one composite,
- * so disposing the handler removes both buttons together. Errors while opening a view are logged
+ * Adds three buttons to the plugins menu, each opening a configurator view for PayMe, Click or
+ * Ixtano through the plugin's view session. Each view gets the view manager supplied by the button
+ * callback; the receipt printer argument is ignored. All registrations are kept in one composite,
+ * so disposing the handler removes the buttons together. Errors while opening a view are logged
  * and not rethrown to the host.
  */
 namespace Plugin.Ixtano.App.Handlers
@@ -22,6 +22,7 @@ namespace Plugin.Ixtano.App.Handlers
             {
                 PluginContext.Operations.AddButtonToPluginsMenu("Конфигуратор PayMe", OpenPayMeConfigurator),
                 PluginContext.Operations.AddButtonToPluginsMenu("Конфигуратор Click", OpenClickConfigurator),
+                PluginContext.Operations.AddButtonToPluginsMenu("Конфигуратор Ixtano", OpenIxtanoConfigurator),
             };
         }
 
@@ -42,6 +43,18 @@ namespace Plugin.Ixtano.App.Handlers
             try
             {
                 PluginContext.ViewSession.ShowView(() => Wpf.Views.Configs.PayMeConfiguratorView.Generator(arg.viewManager));
+            }
+            catch (Exception e)
+            {
+                Serilog.Log.Error(e, e.Message);
+            }
+        }
+
+        private void OpenIxtanoConfigurator((Resto.Front.Api.UI.IViewManager viewManager, Resto.Front.Api.IReceiptPrinter _) arg)
+        {
+            try
+            {
+                PluginContext.ViewSession.ShowView(() => Wpf.Views.Configs.IxtanoConfiguratorView.Generator(arg.viewManager));
             }
             catch (Exception e)
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Plugin.Ixtano.App.Module;
 using Polly;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;

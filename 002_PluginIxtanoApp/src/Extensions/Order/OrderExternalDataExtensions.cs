@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Plugin.Ixtano.App.Exceptions;
 using Plugin.Ixtano.App.Models;
-using Plugin.Ixtano.App.Module;
 using Polly;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;

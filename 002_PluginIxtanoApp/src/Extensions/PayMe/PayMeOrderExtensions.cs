@@ -5,7 +5,6 @@ using Clients.Ixtano.Models;
 using Clients.PayMe.Enums;
 using Clients.PayMe.Models;
 using Plugin.Ixtano.App.Exceptions;
-using Plugin.Ixtano.App.Module;
 using Resto.Front.Api.Data.Orders;
 using Serilog;
 

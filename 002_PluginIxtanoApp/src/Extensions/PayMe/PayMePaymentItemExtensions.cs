@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Clients.PayMe.Enums;
 using Plugin.Ixtano.App.Extensions.Order;
-using Plugin.Ixtano.App.Module;
 using Plugin.Ixtano.App.Models;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;

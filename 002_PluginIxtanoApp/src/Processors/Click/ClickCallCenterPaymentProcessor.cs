@@ -116,7 +116,7 @@ namespace Plugin.Ixtano.App.Processors.Click
                         return;
                     }
 
-                    if (deliveryOrder.CanClickFiscalize())
+                    if (!deliveryOrder.CanClickFiscalize())
                     {
                         deliveryOrder.SetDeliveryProblem(PluginContext.Operations,
                             $"Невозможно фискализировать данный заказ.");

@@ -73,7 +73,7 @@ namespace Plugin.Ixtano.App.Processors.Click
         {
             var order = PluginContext.Operations.GetOrderById(orderId);
 
-            if (order.CanClickFiscalize())
+            if (!order.CanClickFiscalize())
             {
                 throw new PaymentActionFailedException("Невозможно фискализировать данный заказ");
             }

@@ -86,13 +86,13 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                         return;
                     }
 
-                    if (deliveryOrder.CanPayMeFiscalize())
+                    if (!deliveryOrder.CanPayMeFiscalize())
                     {
                         deliveryOrder.SetDeliveryProblem(PluginContext.Operations, "Невозможно фискализировать данный заказ.");
                         return;
                     }
 
-                    var receipt = PluginContext.ReceiptClient.CreateReceipt(deliveryOrder.Id.ToString(), paymentItem.Sum, deliveryOrder.ToDetail())?.Data?.Result?.Receipt;
+                    var receipt = PluginContext.ReceiptClient.CreateReceipt(deliveryOrder.Id.ToString(), paymentItem.Sum, deliveryOrder.ToDetail(Clients.PayMe.Enums.ReceiptType.Sell))?.Data?.Result?.Receipt;
                     if (receipt is { State: Clients.PayMe.Enums.ReceiptState.Ok })
                     {
                         if (PluginContext.ReceiptClient.SendSmsInvoice(receipt.Id, deliveryOrder.Phone)?.Data?.Result?.Success != true)

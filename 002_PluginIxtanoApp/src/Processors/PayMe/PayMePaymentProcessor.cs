@@ -64,7 +64,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
             IViewManager viewManager, IPaymentDataContext context)
         {
             IOrder order = PluginContext.Operations.GetOrderById(orderId);
-            if (order.CanPayMeFiscalize())
+            if (!order.CanPayMeFiscalize())
             {
                 throw new PaymentActionFailedException("Невозможно фискализировать данный заказ");
             }
@@ -139,7 +139,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
             try
             {
                 var sendSmsInvoice = !string.IsNullOrWhiteSpace(customData?.Data?.Phone);
-                var receipt = PluginContext.ReceiptClient.CreateReceipt(order.Id.ToString(), order.ResultSum, order.ToDetail())?.Data?.Result?.Receipt;
+                var receipt = PluginContext.ReceiptClient.CreateReceipt(order.Id.ToString(), order.ResultSum, order.ToDetail(ReceiptType.Sell))?.Data?.Result?.Receipt;
                 if (receipt is { State: Clients.PayMe.Enums.ReceiptState.Ok })
                 {
                     PluginContext.Operations.AddNotificationMessage("Оплата успешно создана.", TimeSpan.FromSeconds(5));

@@ -189,7 +189,7 @@ namespace Plugin.Ixtano.App.Wpf.Models.Configs
                 }
 
                 var menuUrlValidRes =
-                    new NotNullIntValidationRule().Validate(window.MenuUrlTextBox.Text, null);
+                    new ServerAddressValidationRule().Validate(window.MenuUrlTextBox.Text, null);
                 if (!menuUrlValidRes.IsValid)
                 {
                     return false;
@@ -217,8 +217,8 @@ namespace Plugin.Ixtano.App.Wpf.Models.Configs
                 RunLoadingOperation(() =>
                 {
                     IxtanoConfigHelper.Save(_ixtanoConfig);
-                    PluginContext.AppCache.Remove("IxtanoPluginConfig");
-                    PluginContext.AppCache.Add("IxtanoPluginConfig", _ixtanoConfig, DateTimeOffset.Now.AddMinutes(1));
+                    PluginContext.AppCache.Remove("IxtanoConfig");
+                    PluginContext.AppCache.Add("IxtanoConfig", _ixtanoConfig, DateTimeOffset.Now.AddMinutes(1));
                     PluginContext.ViewSession.Close();
                 });
             }
