@@ -107,7 +107,7 @@ namespace Plugin
             while (subscriptions.Any())
                 try
                 {
-                    subscriptions.Pop().Dispose();
+                    subscriptions.Pop()?.Dispose();
                 }
                 catch (InvalidComObjectException)
                 {

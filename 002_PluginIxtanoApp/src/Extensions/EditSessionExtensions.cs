@@ -13,6 +13,6 @@ namespace Plugin.Ixtano.App.Extensions
         /// Сохраняет изменения в учетной системе
         /// </summary>
         public static ISubmittedEntities SubmitChanges(this IEditSession editSession, IOperationService operationService = null)
-            => (operationService ?? PluginContext.Operations).SubmitChanges(PluginContext.Credentials, editSession);
+            => (operationService ?? PluginContext.Operations).SubmitChanges(Plugin.Ixtano.PluginContext.Credentials, editSession);
     }
 }

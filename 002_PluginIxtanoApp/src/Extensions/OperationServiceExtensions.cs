@@ -157,7 +157,7 @@ namespace Plugin.Ixtano.App.Extensions
             editSession.ChangeDeliveryProblemComment(comment, order as Resto.Front.Api.Editors.Stubs.IDeliveryOrderStub);
             editSession.ChangeDeliveryProblemStatus(true, order as Resto.Front.Api.Editors.Stubs.IDeliveryOrderStub);
 
-            operationService.SubmitChanges(PluginContext.Credentials, editSession);
+            operationService.SubmitChanges(Plugin.Ixtano.PluginContext.Credentials, editSession);
         }
     }
 }
