@@ -70,10 +70,11 @@ namespace Plugin.Ixtano.App.Extensions
             try
             {
                 if (src == null) return 0;
-                // Parses a signed int from the value's text, so "-3" gives -3. A failed parse
-                // leaves result at 0 without throwing, so "12x" gives 0; the catch only sees
-                // exceptions from ToString.
-                _ = int.TryParse(src.ToString(), out var result);
+                // Parses a signed int from the value's text, so "-3" gives -3 and a decimal with a
+                // zero fraction such as "1200000.00" gives 1200000. A failed parse leaves result
+                // at 0 without throwing, so "12x" gives 0; the catch only sees exceptions from
+                // ToString.
+                _ = int.TryParse(src.ToString(), System.Globalization.NumberStyles.Number, null, out var result);
                 return result;
             }
             catch
