@@ -72,10 +72,10 @@ namespace Plugin.Ixtano.App.Extensions.Order
                             case global::Resto.Front.Api.Data.Kitchen.IKitchenOrderProductItem orderCookingItem:
                                 return orderCookingItem.Modifiers;
                             case global::Resto.Front.Api.Data.Kitchen.IKitchenOrderCompoundItem compoundItem:
-                                return compoundItem.CommonModifiers?.SelectMany(сommonModifier =>
+                                return compoundItem.CommonModifiers?.Concat(
                                         compoundItem.PrimaryComponent?.Modifiers ??
                                         new List<global::Resto.Front.Api.Data.Kitchen.IKitchenOrderModifierItem>())
-                                    .SelectMany(сommonModifier =>
+                                    .Concat(
                                         compoundItem.SecondaryComponent?.Modifiers ??
                                         new List<global::Resto.Front.Api.Data.Kitchen.IKitchenOrderModifierItem>());
                             default:

@@ -1,0 +1,112 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Plugin.Ixtano.App.Extensions.Click;
+using Plugin.Ixtano.App.Extensions.Order;
+using Plugin.Ixtano.App.Extensions.PayMe;
+using Plugin.Ixtano.App.Models;
+using Plugin.Ixtano.App.Processors.Click;
+using Plugin.Ixtano.App.Processors.PayMe;
+using Plugin.Ixtano.App.Wpf.Models;
+using Resto.Front.Api.Data.Orders;
+using Stubs.Servers;
+using Xunit;
+using AppContext = Plugin.Ixtano.PluginContext;
+
+namespace Plugin.Tests
+{
+    /// <summary>
+    /// The hall processors, created directly (the host never grants their registration). CollectData
+    /// and the window of Pay are WPF; Pay's wait is the window's model polling the processor's check.
+    /// </summary>
+    public class HallPaymentTests
+    {
+        /// <summary>The wait window's model polling check until the guest's payment is seen.</summary>
+        static void WaitForGuest(Func<bool> check, Action guestPays)
+        {
+            var paid = new ManualResetEventSlim();
+            var model = new WaitPayModel("PAY", "Ожидание оплаты гостя", paid.Set, () => { }, check);
+            try
+            {
+                guestPays();
+                Assert.True(paid.Wait(TimeSpan.FromSeconds(30)), "the wait saw no payment");
+                Assert.Equal(WaitPayModel.WaitPayResultType.Paid, model.PayResult);
+            }
+            finally
+            {
+                model.Cancel();
+            }
+        }
+
+        // Job 7: Click at the hall with a phone: invoice, wait for the guest, payment data and fiscal
+        // items, then the return reverses the payment.
+        [Fact]
+        public void Job7_ClickAtTheHall()
+        {
+            using var w = new World();
+            var type = w.Host.PaymentType("Click");
+            var order = w.Host.AddOrder(World.PlovDish());
+            var item = w.Host.AddPayment(order.Id, type, order.ResultSum);
+            order = w.Order(order.Id);
+            var context = new PaymentData();
+            context.SetCustomData(new PaymentCustomData<ClickPaymentCustomData> { Data = new ClickPaymentCustomData { Phone = World.Phone } });
+            var processor = new ClickPaymentProcessor();
+
+            processor.OnPaymentAdded(order, item, null, w.Host.Operations, w.Host.ReceiptPrinter, w.Host.ViewManager, context);
+
+            var invoice = Assert.Single(w.Click.Invoices);
+            Assert.Equal((World.Phone, 61000m, item.Id.ToString()), (invoice.PhoneNumber, invoice.Amount, invoice.MerchantTransId));
+            Assert.Equal(new[] { $"Ссылка для оплаты была отправлена на номер: {World.Phone}." }, w.Host.Notifications);
+            Assert.Equal(World.Phone, w.Data<ClickPaymentCustomData>(order.Id, item.Id.ToString()).Phone);
+
+            WaitForGuest(() => item.CheckClickPay(order, AppContext.Operations),
+                () => World.GuestPays(w.Click.PayUrl(invoice.MerchantTransId, invoice.Amount)));
+
+            var payment = Assert.Single(w.Click.Payments);
+            var saved = World.WaitFor(() => w.Data<ClickPaymentCustomData>(order.Id, type.Id.ToString()), "the payment data");
+            Assert.Equal((payment.PaymentId.ToString(), World.Phone), (saved.PaymentId, saved.Phone));
+            var fiscal = World.WaitFor(() => w.Click.FiscalSubmissions.SingleOrDefault(), "the fiscal items");
+            Assert.Equal((payment.PaymentId, 6100000L, 3), (fiscal.PaymentId, fiscal.ReceivedEcash, fiscal.Items.Count));
+
+            processor.ReturnPayment(order.ResultSum, order.Id, type.Id, Guid.NewGuid(), null, null, w.Host.ReceiptPrinter, w.Host.ViewManager, context);
+
+            Assert.Equal(new[] { payment.PaymentId }, w.Click.Reversals);
+            Assert.Equal(ClickPayment.Reversed, w.Click.Payments.Single().Status);
+        }
+
+        // Job 8: PayMe at the hall without a phone: receipt with its detail, a printed QR pay link that
+        // the guest opens, payment data, then the return cancels the receipt.
+        [Fact]
+        public void Job8_PayMeAtTheHall()
+        {
+            using var w = new World();
+            var type = w.Host.PaymentType("PayMe");
+            var order = w.Host.AddOrder(World.PlovDish());
+            var item = w.Host.AddPayment(order.Id, type, order.ResultSum);
+            order = w.Order(order.Id);
+            var context = new PaymentData();
+            var processor = new PayMePaymentProcessor();
+
+            processor.OnPaymentAdded(order, item, null, w.Host.Operations, w.Host.ReceiptPrinter, w.Host.ViewManager, context);
+
+            var receipt = Assert.Single(w.PayMe.Receipts);
+            Assert.Equal((order.Id.ToString(), 6100000L, 3), (receipt.OrderId, receipt.Amount, receipt.Detail["items"].Count()));
+            Assert.Empty(w.PayMe.Sms);
+            Assert.Equal(new[] { "Оплата успешно создана.", "Оплата применена без номера телефона." }, w.Host.Notifications);
+            var link = Assert.Single(w.Host.Printed).Descendants("qrcode").Single().Value;
+            Assert.Equal(w.PayMe.PayUrl(receipt.Id), link);
+            var receiptId = w.Data<PayMePaymentCustomData>(order.Id, item.Id.ToString()).ReceiptId;
+            Assert.Equal(receipt.Id, receiptId);
+
+            WaitForGuest(() => item.CheckPayMePay(order, receiptId), () => World.GuestPays(link));
+
+            var saved = World.WaitFor(() => w.Data<PayMePaymentCustomData>(order.Id, type.Id.ToString()), "the payment data");
+            Assert.Equal(receipt.Id, saved.ReceiptId);
+
+            processor.ReturnPayment(order.ResultSum, order.Id, type.Id, Guid.NewGuid(), null, null, w.Host.ReceiptPrinter, w.Host.ViewManager, context);
+
+            Assert.Equal(new[] { receipt.Id }, w.PayMe.Cancels);
+            Assert.Equal(PayMeReceipt.Cancelled, w.PayMe.Receipts.Single().State);
+        }
+    }
+}
