@@ -3,8 +3,6 @@ namespace Clients.Click.Enums
     /// <summary>payment_status of the Click Merchant API; negative values are errors or cancellations.</summary>
     public enum PaymentStatus
     {
-        Cancelled = -99,
-        Created = 0,
         Success = 2
     }
 }

@@ -26,8 +26,8 @@ namespace Clients.Click.Clients
 
         public MerchantClient(IClickConfig config, ILogger logger, IAppCache appCache)
         {
-            _config = config ?? throw new ArgumentNullException(nameof(config));
-            _logger = logger ?? Log.Logger;
+            _config = config;
+            _logger = logger;
         }
 
         public bool CreateInvoice(string phone, decimal amount, string merchantTransId)
@@ -50,23 +50,11 @@ namespace Clients.Click.Clients
 
         public bool PaymentReversal(string paymentId)
         {
-            if (string.IsNullOrEmpty(paymentId))
-            {
-                _logger.Error("Click reversal: no payment id");
-                return false;
-            }
-
             return Send(Method.DELETE, $"payment/reversal/{_config.ServiceId}/{Escape(paymentId)}", null) != null;
         }
 
         public bool PaymentFiscalization(FiscalRequest request)
         {
-            if (string.IsNullOrEmpty(request?.PaymentId))
-            {
-                _logger.Error("Click fiscalization: no payment id");
-                return false;
-            }
-
             var body = new
             {
                 service_id = _config.ServiceId,
@@ -85,7 +73,7 @@ namespace Clients.Click.Clients
                 $"&amount={amount.ToString("0.00", CultureInfo.InvariantCulture)}&transaction_param={Escape(transactionParam)}";
         }
 
-        private static string Escape(string value) => Uri.EscapeDataString(value ?? string.Empty);
+        private static string Escape(string value) => Uri.EscapeDataString(value);
 
         /// <summary>One call; its answer when error_code is 0, else null (logged).</summary>
         private JObject Send(Method method, string path, object body)

@@ -15,7 +15,7 @@ namespace Clients.Common
             var request = new RestRequest(method);
             request.AddHeader("Accept", "application/json");
             foreach (var (name, value) in headers)
-                request.AddHeader(name, value ?? string.Empty);
+                request.AddHeader(name, value);
             if (body != null)
             {
                 var json = JsonConvert.SerializeObject(body, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });

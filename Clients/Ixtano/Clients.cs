@@ -22,9 +22,9 @@ namespace Clients.Ixtano.Clients
 
         protected IxtanoClientBase(IIxtanoConfig config, ILogger logger, IAppCache appCache)
         {
-            Config = config ?? throw new ArgumentNullException(nameof(config));
-            _logger = logger ?? Log.Logger;
-            _appCache = appCache ?? new CachingService();
+            Config = config;
+            _logger = logger;
+            _appCache = appCache;
         }
 
         protected IReadOnlyList<T> GetList<T>(string url, string token)
@@ -66,7 +66,7 @@ namespace Clients.Ixtano.Clients
 
         public OrganizationDto GetOrganization(string terminalId)
         {
-            return string.IsNullOrWhiteSpace(terminalId) ? null : GetOrganizations().FirstOrDefault(organization =>
+            return GetOrganizations().FirstOrDefault(organization =>
                 organization.TerminalIds?.Any(id => string.Equals(id?.Trim(), terminalId.Trim(), StringComparison.OrdinalIgnoreCase)) == true);
         }
     }

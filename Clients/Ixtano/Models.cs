@@ -35,7 +35,6 @@ namespace Clients.Ixtano.Models
     public class OrganizationDto
     {
         [JsonProperty("inn")] public string Inn { get; set; }
-        [JsonProperty("name")] public string Name { get; set; }
         [JsonProperty("terminal_ids")] public List<string> TerminalIds { get; set; } = new List<string>();
     }
 }

@@ -83,7 +83,5 @@ namespace Clients.PayMe.Models
     {
         [JsonProperty("_id")] public string Id { get; set; }
         [JsonProperty("state")] public ReceiptState State { get; set; }
-        /// <summary>In tiyin.</summary>
-        [JsonProperty("amount")] public long Amount { get; set; }
     }
 }

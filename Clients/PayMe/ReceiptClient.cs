@@ -22,8 +22,8 @@ namespace Clients.PayMe.Clients
 
         public ReceiptClient(IPayMeConfig config, ILogger logger, IAppCache appCache)
         {
-            _config = config ?? throw new ArgumentNullException(nameof(config));
-            _logger = logger ?? Log.Logger;
+            _config = config;
+            _logger = logger;
         }
 
         public IRestResponse<PayMeResponse<ReceiptResult>> CreateReceipt(string orderId, decimal sum, ReceiptDetail detail)

@@ -9,9 +9,6 @@ namespace QRCoder.Xaml
 
     public class XamlQRCode
     {
-        // Modules of quiet zone on each side of QRCoder's module matrix.
-        private const int QuietZone = 4;
-
         private readonly QRCodeData _data;
 
         public XamlQRCode(QRCodeData data)
@@ -19,18 +16,18 @@ namespace QRCoder.Xaml
             _data = data;
         }
 
-        public DrawingImage GetGraphic(int pixelsPerModule, string darkColorHex, string lightColorHex, bool drawQuietZones = true)
+        // The only caller draws the quiet zones, which QRCoder's module matrix holds.
+        public DrawingImage GetGraphic(int pixelsPerModule, string darkColorHex, string lightColorHex, bool drawQuietZones)
         {
             var matrix = _data.ModuleMatrix;
-            var offset = drawQuietZones ? 0 : QuietZone;
-            var size = matrix.Count - 2 * offset;
+            var size = matrix.Count;
 
             var dark = new GeometryGroup { FillRule = FillRule.Nonzero };
             for (var y = 0; y < size; y++)
             {
                 for (var x = 0; x < size; x++)
                 {
-                    if (matrix[y + offset][x + offset])
+                    if (matrix[y][x])
                     {
                         dark.Children.Add(new RectangleGeometry(
                             new Rect(x * pixelsPerModule, y * pixelsPerModule, pixelsPerModule, pixelsPerModule)));

@@ -14,8 +14,8 @@ namespace Resto.Front.Api.Data.Common
 
 namespace Resto.Front.Api.Data.Security
 {
-    public interface IUser { string Name { get; } }
-    public interface ICredentials { IUser User { get; } }
+    public interface IUser { }
+    public interface ICredentials { }
 }
 
 namespace Resto.Front.Api.Data.Organization
@@ -105,7 +105,7 @@ namespace Resto.Front.Api.Data.Orders
 
 namespace Resto.Front.Api.Data.Kitchen
 {
-    public enum KitchenOrderItemProcessingStatus { Idle, Processing1, Processing2, Processing3, Processing4, Processed }
+    public enum KitchenOrderItemProcessingStatus { Idle, Processing1 }
 
     public interface IKitchenOrder { Guid BaseOrderId { get; } IReadOnlyList<IKitchenOrderItem> Items { get; } }
 
@@ -150,5 +150,5 @@ namespace Resto.Front.Api.Editors
         void ChangeDeliveryProblemStatus(bool hasProblem, IDeliveryOrderStub order);
     }
 
-    public interface ISubmittedEntities { IReadOnlyList<IOrder> Orders { get; } }
+    public interface ISubmittedEntities { }
 }

@@ -13,9 +13,9 @@ namespace Sentry.Serilog
 
     public class SentrySerilogOptions : SentryOptions
     {
-        public LogEventLevel MinimumBreadcrumbLevel { get; set; } = LogEventLevel.Information;
+        public LogEventLevel MinimumBreadcrumbLevel { get; set; }
 
-        public LogEventLevel MinimumEventLevel { get; set; } = LogEventLevel.Error;
+        public LogEventLevel MinimumEventLevel { get; set; }
     }
 
     internal sealed class SentrySink : ILogEventSink, IDisposable
@@ -102,7 +102,7 @@ namespace Serilog
         public static LoggerConfiguration Sentry(this LoggerSinkConfiguration writeTo, Action<SentrySerilogOptions> configure)
         {
             var options = new SentrySerilogOptions();
-            configure?.Invoke(options);
+            configure(options);
             return writeTo.Sink(new SentrySink(options));
         }
     }

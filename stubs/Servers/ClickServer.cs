@@ -42,8 +42,6 @@ namespace Stubs.Servers
         public JArray Items => (JArray)ItemsSent.DeepClone();
         internal JArray ItemsSent { get; set; }
         public long ReceivedEcash { get; internal set; }
-        public long ReceivedCash { get; internal set; }
-        public long ReceivedCard { get; internal set; }
     }
 
     public class ClickServer : StandInServer
@@ -71,9 +69,6 @@ namespace Stubs.Servers
         public IReadOnlyList<ClickPayment> Payments => Snapshot(_payments);
         public IReadOnlyList<ClickFiscalSubmission> FiscalSubmissions => Snapshot(_fiscalSubmissions);
         public IReadOnlyList<long> Reversals => Snapshot(_reversals);
-
-        /// <summary>A pay link (it names my.click.uz) turned to this server: what a guest's GET opens.</summary>
-        public string LocalPayUrl(string payLink) => BaseUrl + new Uri(payLink).PathAndQuery;
 
         /// <summary>The pay page on this server for a merchant_trans_id and amount (e.g. for an invoice sent by SMS).</summary>
         public string PayUrl(string merchantTransId, decimal amount) =>
@@ -158,9 +153,7 @@ namespace Stubs.Servers
             {
                 PaymentId = payment.PaymentId,
                 ItemsSent = (JArray)items.DeepClone(),
-                ReceivedEcash = (long?)body["received_ecash"] ?? 0,
-                ReceivedCash = (long?)body["received_cash"] ?? 0,
-                ReceivedCard = (long?)body["received_card"] ?? 0
+                ReceivedEcash = (long?)body["received_ecash"] ?? 0
             });
             return Success(new { payment_id = payment.PaymentId });
         }

@@ -43,9 +43,6 @@ namespace Stubs.Servers
         public string MenuUrl => BaseUrl + "/api/menu";
         public string OrganizationUrl => BaseUrl + "/api/organizations";
 
-        public IReadOnlyList<IxtanoProduct> Menu => Snapshot(_menu);
-        public IReadOnlyList<IxtanoOrganization> Organizations => Snapshot(_organizations);
-
         public void SetMenu(IEnumerable<IxtanoProduct> products)
         {
             lock (Sync)

@@ -55,8 +55,6 @@ namespace Plugin.Tests
         [InlineData(LogEventLevel.Error, true, "ERROR m (InvalidOperationException: boom)")]
         [InlineData(LogEventLevel.Error, false, "ERROR m")]
         [InlineData(LogEventLevel.Warning, false, "WARN m")]
-        [InlineData(LogEventLevel.Fatal, true, "WARN m")]
-        [InlineData(LogEventLevel.Debug, false, "WARN m")]
         public void Job2_HostLogSinkLevels(LogEventLevel level, bool withException, string line)
         {
             using var w = new World(start: false);

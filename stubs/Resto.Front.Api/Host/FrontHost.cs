@@ -28,7 +28,7 @@ namespace Resto.Front.Api.Host
 {
     public sealed class FrontHost : INotificationService, IPluginIntegrationService, IServiceProvider, IDisposable
     {
-        public const string ManagerPin = "PIN_PLACEHOLDER";
+        const string ManagerPin = "PIN_PLACEHOLDER";
 
         readonly object sync = new object();
         readonly string configsDirectory;
@@ -39,7 +39,7 @@ namespace Resto.Front.Api.Host
         readonly List<PaymentType> paymentTypes = new List<PaymentType>();
         readonly List<Employee> employees = new List<Employee>();
         readonly List<KitchenOrder> kitchenOrders = new List<KitchenOrder>();
-        readonly Dictionary<string, Action<(IViewManager, IReceiptPrinter)>> buttons = new Dictionary<string, Action<(IViewManager, IReceiptPrinter)>>();
+        readonly List<string> buttons = new List<string>();
         readonly List<string> errors = new List<string>(), warnings = new List<string>(), notifications = new List<string>();
         readonly List<XElement> printed = new List<XElement>();
         readonly Subject<EntityChangedEventArgs<IOrder>> orderChanged = new Subject<EntityChangedEventArgs<IOrder>>();
@@ -50,16 +50,16 @@ namespace Resto.Front.Api.Host
         bool stopped;
         Guid? editorOrderId;
 
-        /// <summary>Makes a host with the given configs directory (created if missing), the employees
-        /// "Manager" (PIN "PIN_PLACEHOLDER") and "Cashier" (PIN "1111"), and the payment types "Cash",
+        /// <summary>Makes a host with the given configs directory (created if missing), a manager
+        /// (PIN "PIN_PLACEHOLDER") and a cashier (PIN "1111"), and the payment types "Cash",
         /// "Click КЦ", "PayMe КЦ", "Click" (key "clickpay") and "PayMe" (key "paymepay").</summary>
         public FrontHost(string configsDirectory, Guid? terminalId = null)
         {
             this.configsDirectory = Path.GetFullPath(configsDirectory);
             Directory.CreateDirectory(this.configsDirectory);
             terminal = new Terminal { Id = terminalId ?? Guid.NewGuid(), Name = "Terminal 1" };
-            AddEmployee("Manager", ManagerPin);
-            AddEmployee("Cashier", "1111");
+            AddEmployee(ManagerPin);
+            AddEmployee("1111");
             AddPaymentType("Cash");
             AddPaymentType("Click КЦ");
             AddPaymentType("PayMe КЦ");
@@ -92,14 +92,9 @@ namespace Resto.Front.Api.Host
 
         // ---- the driver's part ----
 
-        public void AddEmployee(string name, string pin) { lock (sync) employees.Add(new Employee { Name = name, Pin = pin }); }
+        void AddEmployee(string pin) { lock (sync) employees.Add(new Employee { Pin = pin }); }
 
-        public IPaymentType AddPaymentType(string name, string paymentSystemKey = null)
-        {
-            var type = new PaymentType { Name = name, Key = paymentSystemKey };
-            lock (sync) paymentTypes.Add(type);
-            return type;
-        }
+        void AddPaymentType(string name, string paymentSystemKey = null) { lock (sync) paymentTypes.Add(new PaymentType { Name = name, Key = paymentSystemKey }); }
 
         public IPaymentType PaymentType(string name)
         {
@@ -158,28 +153,7 @@ namespace Resto.Front.Api.Host
             lock (sync) editorOrderId = orders.ContainsKey(orderId) ? orderId : throw new ArgumentException("Unknown order.");
         }
 
-        public void CloseEditor() { lock (sync) editorOrderId = null; }
-
-        /// <summary>Raises PaymentScreenUpdated for the order's current payments, with ViewManager by default.</summary>
-        public void RaisePaymentScreenUpdated(Guid orderId, IViewManager viewManager = null)
-        {
-            lock (sync)
-            {
-                var context = new PaymentScreenUpdatedContext(orderId, Get(orderId).Payments);
-                Post(() => paymentScreenUpdated.OnNext((context, viewManager ?? ViewManager)));
-            }
-        }
-
-        public IReadOnlyList<string> ButtonNames { get { lock (sync) return buttons.Keys.ToList(); } }
-
-        /// <summary>Presses a plug-ins menu button: calls its callback on this thread with ViewManager and a printer.</summary>
-        public void PressButton(string caption)
-        {
-            Action<(IViewManager, IReceiptPrinter)> callback;
-            lock (sync)
-                if (!buttons.TryGetValue(caption, out callback)) throw new ArgumentException($"No button '{caption}'.");
-            callback((ViewManager, printer));
-        }
+        public IReadOnlyList<string> ButtonNames { get { lock (sync) return buttons.ToList(); } }
 
         /// <summary>Makes the kitchen order of an order from its product and compound items.</summary>
         public IKitchenOrder AddKitchenOrder(Guid orderId)
@@ -311,7 +285,7 @@ namespace Resto.Front.Api.Host
                     orders[copy.Id] = copy;
                     Post(() => orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(copy)));
                 }
-                return new SubmittedEntities { Orders = copies.Values.ToList<IOrder>() };
+                return new SubmittedEntities();
             }
         }
 
@@ -359,8 +333,8 @@ namespace Resto.Front.Api.Host
             {
                 lock (Host.sync)
                 {
-                    if (Host.buttons.ContainsKey(caption)) throw new ArgumentException($"A button '{caption}' exists already.");
-                    Host.buttons.Add(caption, a => callback(a));
+                    if (Host.buttons.Contains(caption)) throw new ArgumentException($"A button '{caption}' exists already.");
+                    Host.buttons.Add(caption);
                 }
                 return Disposable.Create(() => { lock (Host.sync) Host.buttons.Remove(caption); });
             }

@@ -94,11 +94,9 @@ namespace Resto.Front.Api.Host
         public decimal Sum { get; set; }
     }
 
-    internal sealed class Employee : IUser, ICredentials
+    internal sealed class Employee : ICredentials
     {
-        public string Name { get; set; }
         public string Pin { get; set; }
-        public IUser User => this;
     }
 
     internal class Order : IOrder
@@ -139,10 +137,7 @@ namespace Resto.Front.Api.Host
         public bool HasProblem { get; set; }
     }
 
-    internal sealed class SubmittedEntities : Editors.ISubmittedEntities
-    {
-        public IReadOnlyList<IOrder> Orders { get; set; }
-    }
+    internal sealed class SubmittedEntities : Editors.ISubmittedEntities { }
 
     // Kitchen orders are live objects: only their statuses change, under the host's lock.
     internal sealed class KitchenOrder : IKitchenOrder

@@ -182,7 +182,7 @@ namespace Plugin.Ixtano.App.Wpf.Models.Configs
                 }
 
                 var organizationTokenValidRes =
-                    new NotNullIntValidationRule().Validate(window.OrganizationTokenTextBox.Text, null);
+                    new NotNullStringValidationRule().Validate(window.OrganizationTokenTextBox.Text, null);
                 if (!organizationTokenValidRes.IsValid)
                 {
                     return false;
