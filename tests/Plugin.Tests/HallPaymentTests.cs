@@ -9,6 +9,7 @@ using Plugin.Ixtano.App.Processors.Click;
 using Plugin.Ixtano.App.Processors.PayMe;
 using Plugin.Ixtano.App.Wpf.Models;
 using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Exceptions;
 using Xunit;
 using AppContext = Plugin.Ixtano.PluginContext;
 
@@ -104,6 +105,67 @@ namespace Plugin.Tests
             processor.ReturnPayment(order.ResultSum, order.Id, type.Id, Guid.NewGuid(), null, null, w.Host.ReceiptPrinter, w.Host.ViewManager, context);
 
             Assert.Equal(new[] { receipt.Id }, w.PayMe.Cancels);
+        }
+
+        // An order paid partly by Click and partly by PayMe: the invoice and the receipt ask for their own sums.
+        [Fact]
+        public void PartialPaymentsAskForTheirOwnSums()
+        {
+            using var w = new World();
+            var order = w.Host.AddOrder(World.PlovDish());
+            var click = w.Host.AddPayment(order.Id, w.Host.PaymentType("Click"), 20000m);
+            var payMe = w.Host.AddPayment(order.Id, w.Host.PaymentType("PayMe"), 41000m);
+            order = w.Order(order.Id);
+            var context = new PaymentData();
+            context.SetCustomData(new PaymentCustomData<ClickPaymentCustomData> { Data = new ClickPaymentCustomData { Phone = World.Phone } });
+
+            new ClickPaymentProcessor().OnPaymentAdded(order, click, null, w.Host.Operations, w.Host.ReceiptPrinter, w.Host.ViewManager, context);
+            new PayMePaymentProcessor().OnPaymentAdded(order, payMe, null, w.Host.Operations, w.Host.ReceiptPrinter, w.Host.ViewManager, new PaymentData());
+
+            Assert.Equal((20000m, 4100000L), (Assert.Single(w.Click.Invoices).Amount, Assert.Single(w.PayMe.Receipts).Amount));
+        }
+
+        // A PayMe return that cannot cancel the receipt fails: no paid data under the payment type
+        // (only the item's), or no answer from PayMe.
+        [Fact]
+        public void PayMeReturnThatCannotCancelFails()
+        {
+            using var w = new World();
+            var type = w.Host.PaymentType("PayMe");
+            var order = w.Host.AddOrder(World.PlovDish());
+            var item = w.Host.AddPayment(order.Id, type, order.ResultSum);
+            order = w.Order(order.Id);
+            var processor = new PayMePaymentProcessor();
+            processor.OnPaymentAdded(order, item, null, w.Host.Operations, w.Host.ReceiptPrinter, w.Host.ViewManager, new PaymentData());
+            void Return() => processor.ReturnPayment(order.ResultSum, order.Id, type.Id, Guid.NewGuid(), null, null, w.Host.ReceiptPrinter, w.Host.ViewManager, new PaymentData());
+
+            Assert.Throws<PaymentActionFailedException>(Return);
+
+            order.TrySetExternalData(type.Id.ToString(), new PayMePaymentCustomData { ReceiptId = Assert.Single(w.PayMe.Receipts).Id }, w.Host.Operations);
+            w.PayMe.Stop();
+            Assert.Throws<PaymentActionFailedException>(Return);
+            Assert.Empty(w.PayMe.Cancels);
+        }
+
+        // The cashier cancels while a check is running, and that check then finds the payment: the
+        // wait ends cancelled only.
+        [Fact]
+        public void WaitCancelledWhileCheckRuns()
+        {
+            var checking = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            var cancelled = new ManualResetEventSlim();
+            var paid = 0;
+            var model = new WaitPayModel("PAY", "Ожидание оплаты гостя", () => paid++, cancelled.Set,
+                () => { checking.Set(); release.Wait(); return true; });
+            Assert.True(checking.Wait(TimeSpan.FromSeconds(10)));
+
+            model.Cancel();
+            release.Set();
+
+            Assert.True(cancelled.Wait(TimeSpan.FromSeconds(10)));
+            Thread.Sleep(TimeSpan.FromSeconds(2));
+            Assert.Equal((WaitPayModel.WaitPayResultType.Canceled, 0), (model.PayResult, paid));
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Clients.PayMe.Enums;
 using Plugin.Ixtano.App.Extensions.Click;
@@ -44,8 +45,8 @@ namespace Plugin.Tests
                 m => Assert.Equal(KitchenOrderItemProcessingStatus.Processing1, m.ProcessingStatus));
         }
 
-        // The fiscal request (Click) and the receipt detail (PayMe) from product, modifier, compound and
-        // service items: menu codes, sums in hundredths, VAT, the organization's INN.
+        // The fiscal request (Click) and the receipt detail (PayMe) from product, modifier, compound (split
+        // and whole) and service items: menu codes, sums in hundredths, VAT within the price, the INN.
         [Fact]
         public void FiscalRequestAndReceiptDetail()
         {
@@ -55,21 +56,23 @@ namespace Plugin.Tests
                 new CompoundComponent(World.Plov, 25000m),
                 1,
                 new ModifierItem(World.Sauce, 1, 3000m));
-            var order = w.Host.AddOrder(World.PlovDish(), compound, new ServiceItem(World.Service, 10000m));
+            var whole = new CompoundItem(new CompoundComponent(World.Salad, 15000m), null, 1);
+            var order = w.Host.AddOrder(World.PlovDish(), compound, whole, new ServiceItem(World.Service, 10000m));
             // product, amount, sum in hundredths, VAT percent
             var expected = new[]
             {
                 (World.Plov, 2, 5000000, 12), (World.Sauce, 1, 300000, 12), (World.Bread, 2, 800000, 0),
                 (World.Salad, 1, 1500000, 12), (World.Plov, 1, 2500000, 12),
                 (World.Sauce, 1, 300000, 12), (World.Cheese, 1, 200000, 12),
+                (World.Salad, 1, 1500000, 12),
                 (World.Service, 1, 1000000, 15),
             };
 
             var request = order.ToFiscalRequest("9000001");
             var detail = order.ToDetail(ReceiptType.Sell);
 
-            Assert.Equal(("9000001", 11600000), (request.PaymentId, request.Cash));
-            Assert.Equal(expected.Select(e => $"{e.Item1.Name} {World.Ikpu(e.Item1)} {World.Units(e.Item1)} {World.Package(e.Item1)} {e.Item3} {e.Item2} {e.Item4} {e.Item3 * e.Item4 / 100} {World.Inn}"),
+            Assert.Equal(("9000001", 13100000), (request.PaymentId, request.Cash));
+            Assert.Equal(expected.Select(e => $"{e.Item1.Name} {World.Ikpu(e.Item1)} {World.Units(e.Item1)} {World.Package(e.Item1)} {e.Item3} {e.Item2} {e.Item4} {Math.Round(e.Item3 * e.Item4 / (100m + e.Item4))} {World.Inn}"),
                 request.Items.Select(i => $"{i.Name} {i.Spic} {i.Units} {i.PackageCode} {i.Price} {i.Amount} {i.VatPercent} {i.Vat} {i.CommissionInfo.Tin}"));
             Assert.Equal(ReceiptType.Sell, detail.ReceiptType);
             Assert.Equal(expected.Select(e => $"{e.Item1.Name} {World.Ikpu(e.Item1)} {World.Units(e.Item1)} {World.Package(e.Item1)} {e.Item3} {e.Item2} {e.Item4}"),

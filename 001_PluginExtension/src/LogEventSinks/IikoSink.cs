@@ -17,11 +17,11 @@ public class IikoSink : ILogEventSink
     public void Emit(LogEvent logEvent)
     {
         var renderedMessage = logEvent.RenderMessage(_formatProvider);
-        if (logEvent.Level == LogEventLevel.Error && logEvent.Exception != null)
+        if (logEvent.Level >= LogEventLevel.Error && logEvent.Exception != null)
         {
             PluginContext.Log.Error(renderedMessage, logEvent.Exception);
         }
-        else if (logEvent.Level == LogEventLevel.Error)
+        else if (logEvent.Level >= LogEventLevel.Error)
         {
             PluginContext.Log.Error(renderedMessage);
         }

@@ -68,7 +68,7 @@ namespace Resto.Front.Api.Host
         public IOrderCompoundItemComponent PrimaryComponent { get; }
         public IOrderCompoundItemComponent SecondaryComponent { get; }
         public IReadOnlyList<IOrderModifierItem> CommonModifiers { get; }
-        internal override decimal Total => new[] { PrimaryComponent, SecondaryComponent }
+        internal override decimal Total => new[] { PrimaryComponent, SecondaryComponent }.Where(c => c != null)
             .Sum(c => c.ResultSum + c.Modifiers.Sum(m => m.ResultSum)) + CommonModifiers.Sum(m => m.ResultSum);
     }
 

@@ -16,11 +16,13 @@ namespace Plugin.Ixtano.App.DependencyInjection.Modules
 
         public void ResetModule()
         {
+            Kernel?.Dispose();
             Kernel = new StandardKernel(Module);
         }
 
         public void SetModule(NinjectModule ninjectModule)
         {
+            Kernel?.Dispose();
             Kernel = new StandardKernel(ninjectModule);
         }
 
@@ -36,6 +38,7 @@ namespace Plugin.Ixtano.App.DependencyInjection.Modules
         {
             if (disposing)
             {
+                Kernel?.Dispose();
                 Module?.Dispose();
             }
         }

@@ -67,7 +67,7 @@ namespace Plugin.Ixtano.App.Extensions.Click
                     Price = (resultSum * 100).TryToUlongParse(),
                     Amount = amount.TryToUlongParse(),
                     VatPercent = vatPercent,
-                    Vat = (resultSum * 100 * vatPercent / 100).TryToUlongParse(),
+                    Vat = (resultSum * 100 * vatPercent / (100 + vatPercent)).TryToUlongParse(),
                     CommissionInfo = new CommissionInfo()
                     {
                         Tin = organization.Inn
@@ -82,7 +82,7 @@ namespace Plugin.Ixtano.App.Extensions.Click
             catch (Exception e)
             {
                 Log.Error(e, e.Message);
-                return null;
+                throw new Exceptions.FiscalizationException();
             }
         }
 
@@ -104,15 +104,19 @@ namespace Plugin.Ixtano.App.Extensions.Click
         private static IEnumerable<FiscalItem> CompoundItemToFiscalItems(IOrderCompoundItem compoundItem, OrganizationDto organization)
         {
             var primaryComponent = compoundItem.PrimaryComponent.Modifiers.Select(item => ModifierItemToFiscalItem(item, organization));
-            var secondaryComponent = compoundItem.SecondaryComponent.Modifiers.Select(item => ModifierItemToFiscalItem(item, organization));
+            var secondaryComponent = compoundItem.SecondaryComponent?.Modifiers.Select(item => ModifierItemToFiscalItem(item, organization)) ?? Enumerable.Empty<FiscalItem>();
             var commonModifiers = compoundItem.CommonModifiers.Select(item => ModifierItemToFiscalItem(item, organization));
             var allModifiers = commonModifiers.Union(primaryComponent).Union(secondaryComponent);
 
             var compoundComponents = new List<FiscalItem>
             {
-                ProductToFiscalItem(compoundItem.PrimaryComponent.Product.Id, compoundItem.PrimaryComponent.ResultSum, compoundItem.PrimaryComponent.Product.TaxPercent, compoundItem.Amount, organization),
-                ProductToFiscalItem(compoundItem.SecondaryComponent.Product.Id, compoundItem.SecondaryComponent.ResultSum, compoundItem.SecondaryComponent.Product.TaxPercent, compoundItem.Amount, organization)
+                ProductToFiscalItem(compoundItem.PrimaryComponent.Product.Id, compoundItem.PrimaryComponent.ResultSum, compoundItem.PrimaryComponent.Product.TaxPercent, compoundItem.Amount, organization)
             };
+            // A whole (not split) compound item has no secondary component.
+            if (compoundItem.SecondaryComponent != null)
+            {
+                compoundComponents.Add(ProductToFiscalItem(compoundItem.SecondaryComponent.Product.Id, compoundItem.SecondaryComponent.ResultSum, compoundItem.SecondaryComponent.Product.TaxPercent, compoundItem.Amount, organization));
+            }
             return compoundComponents.Union(allModifiers);
         }
 
@@ -151,7 +155,7 @@ namespace Plugin.Ixtano.App.Extensions.Click
             catch (Exception e)
             {
                 Log.Error(e, e.Message);
-                return new List<FiscalItem>();
+                throw new Exceptions.FiscalizationException();
             }
         }
     }

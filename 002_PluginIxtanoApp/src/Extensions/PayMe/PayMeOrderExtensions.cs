@@ -79,7 +79,7 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
             catch (Exception ex)
             {
                 Log.Error(exception: ex, messageTemplate: ex.Message);
-                return null;
+                throw new FiscalizationException();
             }
         }
 
@@ -120,8 +120,8 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
                 .Select(ModifierItemToReceiptItem);
             var secondaryComponentMods = compoundItem
                 .SecondaryComponent
-                .Modifiers
-                .Select(ModifierItemToReceiptItem);
+                ?.Modifiers
+                .Select(ModifierItemToReceiptItem) ?? Enumerable.Empty<ReceiptItem>();
 
             var items = compoundItem
                 .CommonModifiers
@@ -129,19 +129,25 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
                 .Union(primaryComponentMods)
                 .Union(secondaryComponentMods);
 
-            var result = new List<ReceiptItem>
+            var components = new List<ReceiptItem>
                 {
                     ProductToReceiptItem(
                         productId: compoundItem.PrimaryComponent.Product.Id,
                         resultSum: compoundItem.PrimaryComponent.ResultSum,
                         taxPercent: compoundItem.PrimaryComponent.Product.TaxPercent,
-                        amount: compoundItem.Amount),
-                    ProductToReceiptItem(
-                        productId: compoundItem.SecondaryComponent.Product.Id,
-                        resultSum: compoundItem.SecondaryComponent.ResultSum,
-                        taxPercent: compoundItem.SecondaryComponent.Product.TaxPercent,
                         amount: compoundItem.Amount)
-                }
+                };
+            // A whole (not split) compound item has no secondary component.
+            if (compoundItem.SecondaryComponent != null)
+            {
+                components.Add(ProductToReceiptItem(
+                    productId: compoundItem.SecondaryComponent.Product.Id,
+                    resultSum: compoundItem.SecondaryComponent.ResultSum,
+                    taxPercent: compoundItem.SecondaryComponent.Product.TaxPercent,
+                    amount: compoundItem.Amount));
+            }
+
+            var result = components
                 .Union(items)
                 .AsEnumerable();
             return result;
@@ -199,7 +205,7 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
             catch (Exception ex)
             {
                 Log.Error(exception: ex, messageTemplate: ex.Message);
-                return Enumerable.Empty<ReceiptItem>();
+                throw new FiscalizationException();
             }
         }
     }

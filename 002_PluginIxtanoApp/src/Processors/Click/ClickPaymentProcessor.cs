@@ -153,7 +153,7 @@ namespace Plugin.Ixtano.App.Processors.Click
 
             if (!string.IsNullOrWhiteSpace(paymentInfo?.Data?.Phone))
             {
-                if (PluginContext.MerchantClient.CreateInvoice(paymentInfo.Data.Phone, order.ResultSum,
+                if (PluginContext.MerchantClient.CreateInvoice(paymentInfo.Data.Phone, paymentItem.Sum,
                     paymentItem.Id.ToString()))
                 {
                     PluginContext.Operations.AddNotificationMessage(
@@ -281,6 +281,8 @@ namespace Plugin.Ixtano.App.Processors.Click
             catch (Exception e)
             {
                 Log.Error(e, e.Message);
+                throw new PaymentActionFailedException(
+                    "Не удалось выполнить возврат средств, повторите запрос позже.");
             }
         }
 
@@ -378,6 +380,7 @@ namespace Plugin.Ixtano.App.Processors.Click
             catch (Exception e)
             {
                 Log.Error(e, e.Message);
+                throw new PaymentActionCancelledException();
             }
         }
 

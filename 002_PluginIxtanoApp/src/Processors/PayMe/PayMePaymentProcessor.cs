@@ -139,7 +139,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
             try
             {
                 var sendSmsInvoice = !string.IsNullOrWhiteSpace(customData?.Data?.Phone);
-                var receipt = PluginContext.ReceiptClient.CreateReceipt(order.Id.ToString(), order.ResultSum, order.ToDetail(ReceiptType.Sell))?.Data?.Result?.Receipt;
+                var receipt = PluginContext.ReceiptClient.CreateReceipt(order.Id.ToString(), paymentItem.Sum, order.ToDetail(ReceiptType.Sell))?.Data?.Result?.Receipt;
                 if (receipt is { State: Clients.PayMe.Enums.ReceiptState.Ok })
                 {
                     PluginContext.Operations.AddNotificationMessage("Оплата успешно создана.", TimeSpan.FromSeconds(5));
@@ -225,7 +225,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
             try
             {
                 var receipt = PluginContext.ReceiptClient.CancelReceipt(customData.ReceiptId)?.Data?.Result?.Receipt;
-                if (receipt != null && receipt.State != Clients.PayMe.Enums.ReceiptState.CancelledByUser)
+                if (receipt?.State != Clients.PayMe.Enums.ReceiptState.CancelledByUser)
                 {
                     throw new PaymentActionFailedException("Не удалось выполнить возврат средств, повторите запрос позже.");
                 }
@@ -241,6 +241,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
             catch (Exception e)
             {
                 Log.Error(e, e.Message);
+                throw new PaymentActionFailedException("Не удалось выполнить возврат средств, повторите запрос позже.");
             }
         }
 

@@ -21,6 +21,8 @@ namespace Plugin.Ixtano.App.Wpf.Models
         private readonly Action _onCancel;
         private readonly Func<bool> _checkPay;
         private readonly AsyncRetryPolicy<bool> _retryPolicy;
+        // Guards _canceled and _paid, so that a payment ends either paid or cancelled, never both.
+        private readonly object _sync = new object();
         private bool _canceled;
         private bool _paid;
         private WaitPayResultType _payResult;
@@ -68,7 +70,11 @@ namespace Plugin.Ixtano.App.Wpf.Models
             {   
                 try
                 {
-                    _paid = _checkPay.Invoke();
+                    var paid = _checkPay.Invoke();
+                    lock (_sync)
+                    {
+                        _paid = paid && !_canceled;
+                    }
                     if (_paid)
                     {
                         PayResult = WaitPayResultType.Paid;
@@ -88,16 +94,19 @@ namespace Plugin.Ixtano.App.Wpf.Models
 
         public void Cancel()
         {
-            if (!_canceled && !_paid)
+            lock (_sync)
             {
-                _canceled = true;
-                Task.Run(() =>
+                if (!_canceled && !_paid)
                 {
-                    PayResult = WaitPayResultType.Canceled;
-                    // На случай, если клиент всё таки не распознает состояние оплаты
-                    Thread.Sleep(TimeSpan.FromSeconds(1));
-                    _onCancel?.Invoke();
-                });
+                    _canceled = true;
+                    Task.Run(() =>
+                    {
+                        PayResult = WaitPayResultType.Canceled;
+                        // На случай, если клиент всё таки не распознает состояние оплаты
+                        Thread.Sleep(TimeSpan.FromSeconds(1));
+                        _onCancel?.Invoke();
+                    });
+                }
             }
         }
 

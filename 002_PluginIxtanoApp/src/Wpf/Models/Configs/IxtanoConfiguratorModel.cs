@@ -175,7 +175,7 @@ namespace Plugin.Ixtano.App.Wpf.Models.Configs
                 }
 
                 var menuTokenValidRes =
-                    new ServerAddressValidationRule().Validate(window.MenuTokenTextBox.Text, null);
+                    new NotNullStringValidationRule().Validate(window.MenuTokenTextBox.Text, null);
                 if (!menuTokenValidRes.IsValid)
                 {
                     return false;

@@ -39,6 +39,7 @@ namespace Plugin.Ixtano.App.Wpf.Views.GuestScreen
         public static GuestQrCodeView ShowGuestPaymentView()
         {
             GuestQrCodeView window = null;
+            var shown = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
                 try
@@ -46,6 +47,7 @@ namespace Plugin.Ixtano.App.Wpf.Views.GuestScreen
                     if (ScreenHelper.GetScreen(item => item.Primary == false) != null)
                     {
                         window = Generator() as GuestQrCodeView;
+                        window.Closed += (sender, e) => window.Dispatcher.InvokeShutdown();
                         window.Show();
                     }
                     else
@@ -57,10 +59,16 @@ namespace Plugin.Ixtano.App.Wpf.Views.GuestScreen
                 {
                     Log.Information("Гостевое окно не удалось вывести: {ErrorMEssage}", ex.Message);
                 }
+
+                shown.Set();
+                // The window lives on this thread: its dispatcher runs here until the window closes.
+                if (window?.IsVisible == true)
+                    System.Windows.Threading.Dispatcher.Run();
             });
             thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
             thread.Start();
-            thread.Join();
+            shown.Wait();
             return window;
         }
     }
