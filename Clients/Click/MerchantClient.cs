@@ -59,7 +59,7 @@ namespace Clients.Click.Clients
             {
                 service_id = _config.ServiceId,
                 payment_id = long.TryParse(request.PaymentId, out var id) ? (object)id : request.PaymentId,
-                items = request.Items?.Where(item => item != null).ToList(),
+                items = request.Items,
                 received_ecash = request.Cash,
                 received_cash = 0,
                 received_card = 0
