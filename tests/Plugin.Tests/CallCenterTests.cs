@@ -12,10 +12,10 @@ namespace Plugin.Tests
     /// <summary>The call-center payment types, watched by the started plug-in through order notifications.</summary>
     public class CallCenterTests
     {
-        // Job 9: Click КЦ on a delivery order: invoice to the order's phone, the guest pays, payment
+        // Click КЦ on a delivery order: invoice to the order's phone, the guest pays, payment
         // data and fiscal items; removing the paid payment reverses it.
         [Fact]
-        public void Job9_ClickCallCenter()
+        public void ClickCallCenter()
         {
             using var w = new World();
             var type = w.Host.PaymentType("Click КЦ");
@@ -39,10 +39,10 @@ namespace Plugin.Tests
             World.WaitFor(() => w.Click.Reversals.Contains(payment.PaymentId), "the reversal");
         }
 
-        // Job 10: PayMe КЦ on a delivery order: receipt and SMS to the order's phone, the guest pays,
+        // PayMe КЦ on a delivery order: receipt and SMS to the order's phone, the guest pays,
         // payment data; removing the paid payment cancels the receipt.
         [Fact]
-        public void Job10_PayMeCallCenter()
+        public void PayMeCallCenter()
         {
             using var w = new World();
             var type = w.Host.PaymentType("PayMe КЦ");

@@ -20,10 +20,10 @@ namespace Plugin.Tests
     /// </summary>
     public class ConfiguratorTests
     {
-        // Job 4: the Click configurator asks for a PIN, then saves click_config.xml and
+        // The Click configurator asks for a PIN, then saves click_config.xml and
         // ixtano_plugin_config.xml and refreshes the cached settings.
         [Fact]
-        public void Job4_ClickConfiguratorSavesAfterPin()
+        public void ClickConfiguratorSavesAfterPin()
         {
             using var w = new World();
             var model = new ClickConfiguratorModel(w.Host.ViewManager);
@@ -52,9 +52,9 @@ namespace Plugin.Tests
             World.WaitFor(() => AppContext.ClickConfig.ServiceId == 777 && AppContext.IxtanoPluginConfig.WaitingForPaymentInMinutes == 4, "the refreshed cache");
         }
 
-        // Job 5: the PayMe configurator's check of access with right and wrong credentials.
+        // The PayMe configurator's check of access with right and wrong credentials.
         [Fact]
-        public void Job5_PayMeConfiguratorChecksAccess()
+        public void PayMeConfiguratorChecksAccess()
         {
             using var w = new World();
             var model = new PayMeConfiguratorModel(w.Host.ViewManager);
@@ -70,10 +70,10 @@ namespace Plugin.Tests
             Assert.Equal(AccessStatus.Fail, model.Access);
         }
 
-        // Job 6: the Ixtano configurator's checks of the menu and organization access, then the save
+        // The Ixtano configurator's checks of the menu and organization access, then the save
         // refreshes the cached Ixtano settings and leaves the plug-in's settings alone.
         [Fact]
-        public void Job6_IxtanoConfiguratorChecksAccessAndSaves()
+        public void IxtanoConfiguratorChecksAccessAndSaves()
         {
             using var w = new World();
             var model = new IxtanoConfiguratorModel(w.Host.ViewManager);

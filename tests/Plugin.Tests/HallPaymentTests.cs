@@ -38,10 +38,10 @@ namespace Plugin.Tests
             }
         }
 
-        // Job 7: Click at the hall with a phone: invoice, wait for the guest, payment data and fiscal
+        // Click at the hall with a phone: invoice, wait for the guest, payment data and fiscal
         // items, then the return reverses the payment.
         [Fact]
-        public void Job7_ClickAtTheHall()
+        public void ClickAtTheHall()
         {
             using var w = new World();
             var type = w.Host.PaymentType("Click");
@@ -73,10 +73,10 @@ namespace Plugin.Tests
             Assert.Equal(new[] { payment.PaymentId }, w.Click.Reversals);
         }
 
-        // Job 8: PayMe at the hall without a phone: receipt with its detail, a printed QR pay link that
+        // PayMe at the hall without a phone: receipt with its detail, a printed QR pay link that
         // the guest opens, payment data, then the return cancels the receipt.
         [Fact]
-        public void Job8_PayMeAtTheHall()
+        public void PayMeAtTheHall()
         {
             using var w = new World();
             var type = w.Host.PaymentType("PayMe");

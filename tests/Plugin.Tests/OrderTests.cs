@@ -13,10 +13,10 @@ namespace Plugin.Tests
 {
     public class OrderTests
     {
-        // Job 11: DoCooking prints the new items and starts cooking them; DoKitchenScreenCooking sets
+        // DoCooking prints the new items and starts cooking them; DoKitchenScreenCooking sets
         // the kitchen items and the separate modifiers to Processing1.
         [Fact]
-        public void Job11_KitchenCalls()
+        public void KitchenCalls()
         {
             using var w = new World();
             var compound = new CompoundItem(

@@ -20,9 +20,9 @@ namespace Plugin.Tests
         static string HallError(string type) =>
             $"Тип оплаты {type} не предназначен для использования в зале.\nДля корректной работы его необходимо удалить из заказа.";
 
-        // Job 1, and the host refusing the payment-system registration while the plug-in still starts.
+        // Start and stop, and the host refusing the payment-system registration while the plug-in still starts.
         [Fact]
-        public void Job1_StartAndStop()
+        public void StartAndStop()
         {
             using var w = new World();
 
@@ -49,13 +49,13 @@ namespace Plugin.Tests
             Assert.Single(w.Host.Errors);
         }
 
-        // Job 2: the host-log sink's levels.
+        // The host-log sink's levels.
         [Theory]
         [InlineData(LogEventLevel.Information, false, "INFO m")]
         [InlineData(LogEventLevel.Error, true, "ERROR m (InvalidOperationException: boom)")]
         [InlineData(LogEventLevel.Error, false, "ERROR m")]
         [InlineData(LogEventLevel.Warning, false, "WARN m")]
-        public void Job2_HostLogSinkLevels(LogEventLevel level, bool withException, string line)
+        public void HostLogSinkLevels(LogEventLevel level, bool withException, string line)
         {
             using var w = new World(start: false);
             using var logger = new LoggerConfiguration().MinimumLevel.Verbose().WriteTo.Sink(new Extension.LogEventSinks.IikoSink(null)).CreateLogger();
@@ -65,9 +65,9 @@ namespace Plugin.Tests
             Assert.Equal(new[] { line }, w.Host.Log.Lines);
         }
 
-        // Job 3: the plug-ins menu buttons (opening the windows is WPF and does not run here).
+        // The plug-ins menu buttons (opening the windows is WPF and does not run here).
         [Fact]
-        public void Job3_MenuButtonsAddedAndRemoved()
+        public void MenuButtonsAddedAndRemoved()
         {
             using var w = new World(start: false);
 
@@ -78,13 +78,13 @@ namespace Plugin.Tests
             Assert.Empty(w.Host.ButtonNames);
         }
 
-        // Job 12: each config helper reads the configs-directory file, else seeds it from the base file
+        // Each config helper reads the configs-directory file, else seeds it from the base file
         // beside the assembly, else from Default.
         [Theory]
         [InlineData("settings")]
         [InlineData("base")]
         [InlineData("neither")]
-        public void Job12_SettingsFiles(string present)
+        public void SettingsFiles(string present)
         {
             using var w = new World(waitingForPaymentInMinutes: 3, start: false);
             var beside = Path.GetDirectoryName(typeof(AppContext).Assembly.Location);
