@@ -3,14 +3,16 @@ using System.Collections.Generic;
 using System.Linq;
 using Polly;
 using Resto.Front.Api;
+using Resto.Front.Api.Data.Kitchen;
 using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Exceptions;
 using Serilog;
 
 namespace Plugin.Ixtano.App.Extensions.Order
 {
     public static class OrderExtensions
     {
-        public static IOrder GetCurrentVersion(this global::Resto.Front.Api.Data.Orders.IOrder order)
+        public static IOrder GetCurrentVersion(this IOrder order)
         {
             return PluginContext.Operations.GetOrderById(order?.Id ?? Guid.Empty);
         }
@@ -18,7 +20,7 @@ namespace Plugin.Ixtano.App.Extensions.Order
         public static IOrder SetDeliveryProblem(this IOrder order, IOperationService operationService, string comment)
         {
             Policy
-                .HandleResult<bool>(retryContext => !retryContext)
+                .HandleResult<bool>(succeeded => !succeeded)
                 .WaitAndRetry(120, item => TimeSpan.FromSeconds(2.0),
                     (response, timeSpan, retryNumber, ctx) =>
                     {
@@ -31,7 +33,7 @@ namespace Plugin.Ixtano.App.Extensions.Order
                         operationService.SetDeliveryProblem(comment, order);
                         return true;
                     }
-                    catch (global::Resto.Front.Api.Exceptions.EntityAlreadyInUseException)
+                    catch (EntityAlreadyInUseException)
                     {
                         PluginContext.Operations.AddWarningMessage(
                             "Заказ был помечен как проблемный, пожалуйста закройте окно редактора, для завершения операции.",
@@ -57,7 +59,7 @@ namespace Plugin.Ixtano.App.Extensions.Order
                 kitchenOrders.FirstOrDefault(item => item.BaseOrderId.Equals(order.Id));
             if (kitchenOrder == null)
             {
-                Serilog.Log.Information("Заказ {OrderNum}:{OrderId} не был найден на кухонном экране.",
+                Log.Information("Заказ {OrderNum}:{OrderId} не был найден на кухонном экране.",
                     order.Number, order.Id);
                 return;
             }
@@ -69,15 +71,15 @@ namespace Plugin.Ixtano.App.Extensions.Order
                     {
                         switch (item)
                         {
-                            case global::Resto.Front.Api.Data.Kitchen.IKitchenOrderProductItem orderCookingItem:
+                            case IKitchenOrderProductItem orderCookingItem:
                                 return orderCookingItem.Modifiers;
-                            case global::Resto.Front.Api.Data.Kitchen.IKitchenOrderCompoundItem compoundItem:
+                            case IKitchenOrderCompoundItem compoundItem:
                                 return compoundItem.CommonModifiers?.Concat(
                                         compoundItem.PrimaryComponent?.Modifiers ??
-                                        new List<global::Resto.Front.Api.Data.Kitchen.IKitchenOrderModifierItem>())
+                                        new List<IKitchenOrderModifierItem>())
                                     .Concat(
                                         compoundItem.SecondaryComponent?.Modifiers ??
-                                        new List<global::Resto.Front.Api.Data.Kitchen.IKitchenOrderModifierItem>());
+                                        new List<IKitchenOrderModifierItem>());
                             default:
                                 throw new NotSupportedException();
                         }
@@ -93,7 +95,7 @@ namespace Plugin.Ixtano.App.Extensions.Order
                     .ToList();
 
             operationService.ChangeKitchenOrderItemsProcessingStatus(kitchenOrder, cookingItems, separateModifierItems,
-                global::Resto.Front.Api.Data.Kitchen.KitchenOrderItemProcessingStatus.Processing1);
+                KitchenOrderItemProcessingStatus.Processing1);
         }
 
         public static void DoCooking(this IOrder order, IOperationService operationService)

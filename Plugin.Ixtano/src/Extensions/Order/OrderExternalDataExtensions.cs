@@ -20,18 +20,16 @@ namespace Plugin.Ixtano.App.Extensions.Order
             if (order == null)
                 return order;
 
-            OrderExternalData
-                <T> externalData
-                = null;
+            OrderExternalData<T> externalData = null;
 
-            global::Polly.Retry.RetryPolicy retryPolicy =
+            var retryPolicy =
                 Policy
                     .Handle<EntityAlreadyInUseException>()
-                    .WaitAndRetry(20 ,
+                    .WaitAndRetry(20,
                         item => TimeSpan.FromSeconds(5),
                         (ex, timeSpan, retryNumber, context) =>
                         {
-                            Serilog.Log.Information(messageTemplate:
+                            Log.Information(messageTemplate:
                                 "Set external data failed. ErrorType={ErrorType}. ErrorMessage={ErrorMessage}. Waiting {TimeSpan} before retrying. Attempt number {RetryNumber}.",
                                 ex.GetType(), ex.Message,
                                 timeSpan, retryNumber);
@@ -46,13 +44,13 @@ namespace Plugin.Ixtano.App.Extensions.Order
                         externalData = order.SetExternalData(key, data, arg.Item2);
                     });
                 }
-                catch (NotSupportedException nex)
+                catch (NotSupportedException ex)
                 {
-                    Log.Information("External data not set to order {OrderNum}:{OrderId} key:{Key} data:{@Data}: {ErrorMessage}", order.Number, order.Id, key, externalData, nex.Message);
+                    Log.Information("External data not set to order {OrderNum}:{OrderId} key:{Key} data:{@Data}: {ErrorMessage}", order.Number, order.Id, key, externalData, ex.Message);
                 }
-                catch (Exception eex)
+                catch (Exception ex)
                 {
-                    Log.Error(eex, "External data not set to order {OrderNum}:{OrderId} key:{Key} data:{@Data}: {ErrorMessage}", order.Number, order.Id, key, externalData, eex.Message);
+                    Log.Error(ex, "External data not set to order {OrderNum}:{OrderId} key:{Key} data:{@Data}: {ErrorMessage}", order.Number, order.Id, key, externalData, ex.Message);
                     throw;
                 }
             }
@@ -107,7 +105,7 @@ namespace Plugin.Ixtano.App.Extensions.Order
             var json = externalData.ToJson(Formatting.None);
             var editSession = operationService.CreateEditSession();
             editSession.AddOrderExternalData(dataKey: key, value: json, isCheckExternalData: true,
-                order: (IOrderStub)order);
+                order: order);
             editSession.SubmitChanges(operationService);
 
             Log.Information("Set external data to order {OrderNum}:{OrderId} key:{Key} data:{@Data}", order.Number, order.Id, key, externalData);
