@@ -38,12 +38,12 @@ namespace Plugin.Ixtano.App.Extensions
         public static string ToXml<T>(this T source)
             where T : class
         {
-            var ser = new XmlSerializer(typeof(T));
+            var serializer = new XmlSerializer(typeof(T));
 
-            using var wr = new StringWriter();
-            ser.Serialize(wr, source);
+            using var writer = new StringWriter();
+            serializer.Serialize(writer, source);
 
-            return wr.ToString();
+            return writer.ToString();
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace Plugin.Ixtano.App.Extensions
             }
         }
 
-        public static int TryToUInt32Parse(this object src)
+        public static int TryToIntParse(this object src)
         {
             try
             {

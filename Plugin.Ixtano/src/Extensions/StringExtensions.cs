@@ -18,13 +18,13 @@ namespace Plugin.Ixtano.App.Extensions
         public static T FromXml<T>(this string value)
         {
             using var reader = new StringReader(value);
-            var ser = new XmlSerializer(typeof(T));
+            var serializer = new XmlSerializer(typeof(T));
             // With the resolver set to null, the reader does not fetch external entities or DTD
             // references while reading settings XML.
             var readerSettings = new XmlReaderSettings { XmlResolver = null };
             var xmlReader = XmlReader.Create(reader, readerSettings);
 
-            return (T)ser.Deserialize(xmlReader);
+            return (T)serializer.Deserialize(xmlReader);
         }
 
         public static XElement GetQrCode(this string source)

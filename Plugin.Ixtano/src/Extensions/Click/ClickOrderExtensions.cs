@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Clients.Ixtano.Models;
 using Clients.Click.Models;
+using Plugin.Ixtano.App.Exceptions;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Serilog;
@@ -18,7 +19,7 @@ namespace Plugin.Ixtano.App.Extensions.Click
                 order.ToFiscalRequest(null);
                 return true;
             }
-            catch (Exceptions.FiscalizationException)
+            catch (FiscalizationException)
             {
                 return false;
             }
@@ -35,17 +36,16 @@ namespace Plugin.Ixtano.App.Extensions.Click
             var organization = PluginContext.OrganizationClient.GetOrganization(terminalId.ToString());
             if (organization == null)
             {
-                throw new Exceptions.FiscalizationException();
+                throw new FiscalizationException();
             }
 
             var fiscalItems = order.Items.SelectMany(item => RootItemToFiscalItems(item, organization)).ToList();
-            var fiscalrequest = new FiscalRequest()
+            return new FiscalRequest()
             {
                 Cash = (int)(order.ResultSum * 100),
                 PaymentId = paymentId,
                 Items = fiscalItems
             };
-            return fiscalrequest;
         }
 
         private static FiscalItem ProductToFiscalItem(Guid productId, decimal resultSum, decimal? taxPercent, decimal amount, OrganizationDto organization)
@@ -55,9 +55,9 @@ namespace Plugin.Ixtano.App.Extensions.Click
                 var product = PluginContext.MenuItemsClient.GetProduct(productId);
                 if (product == null)
                 {
-                    throw new Exceptions.FiscalizationException();
+                    throw new FiscalizationException();
                 }
-                var vatPercent = taxPercent.HasValue ? taxPercent.GetValueOrDefault().TryToUInt32Parse() : 0;
+                var vatPercent = taxPercent.HasValue ? taxPercent.Value.TryToIntParse() : 0;
                 var fiscalItem = new FiscalItem
                 {
                     Name = product.Name,
@@ -75,14 +75,14 @@ namespace Plugin.Ixtano.App.Extensions.Click
                 };
                 return fiscalItem;
             }
-            catch (Exceptions.FiscalizationException)
+            catch (FiscalizationException)
             {
                 throw;
             }
             catch (Exception e)
             {
                 Log.Error(e, e.Message);
-                throw new Exceptions.FiscalizationException();
+                throw new FiscalizationException();
             }
         }
 
@@ -103,10 +103,10 @@ namespace Plugin.Ixtano.App.Extensions.Click
 
         private static IEnumerable<FiscalItem> CompoundItemToFiscalItems(IOrderCompoundItem compoundItem, OrganizationDto organization)
         {
-            var primaryComponent = compoundItem.PrimaryComponent.Modifiers.Select(item => ModifierItemToFiscalItem(item, organization));
-            var secondaryComponent = compoundItem.SecondaryComponent?.Modifiers.Select(item => ModifierItemToFiscalItem(item, organization)) ?? Enumerable.Empty<FiscalItem>();
+            var primaryComponentModifiers = compoundItem.PrimaryComponent.Modifiers.Select(item => ModifierItemToFiscalItem(item, organization));
+            var secondaryComponentModifiers = compoundItem.SecondaryComponent?.Modifiers.Select(item => ModifierItemToFiscalItem(item, organization)) ?? Enumerable.Empty<FiscalItem>();
             var commonModifiers = compoundItem.CommonModifiers.Select(item => ModifierItemToFiscalItem(item, organization));
-            var allModifiers = commonModifiers.Union(primaryComponent).Union(secondaryComponent);
+            var allModifiers = commonModifiers.Union(primaryComponentModifiers).Union(secondaryComponentModifiers);
 
             var compoundComponents = new List<FiscalItem>
             {
@@ -148,14 +148,14 @@ namespace Plugin.Ixtano.App.Extensions.Click
                 Log.Warning("Был обнаружен необработанный наследник IOrderRootItem: {Type}", orderItem.GetType());
                 return new List<FiscalItem>();
             }
-            catch (Exceptions.FiscalizationException)
+            catch (FiscalizationException)
             {
                 throw;
             }
             catch (Exception e)
             {
                 Log.Error(e, e.Message);
-                throw new Exceptions.FiscalizationException();
+                throw new FiscalizationException();
             }
         }
     }

@@ -32,18 +32,16 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
 
         public static ReceiptDetail ToDetail(this IOrder order, ReceiptType receiptType)
         {
-            var items = (order
-                    .Items
-                    .SelectMany(RootItemToReceiptItem))
+            var items = order
+                .Items
+                .SelectMany(RootItemToReceiptItems)
                 .ToList();
 
-            var detail = new ReceiptDetail
+            return new ReceiptDetail
             {
                 ReceiptType = receiptType,
                 Items = items
             };
-
-            return detail;
         }
 
         private static ReceiptItem ProductToReceiptItem(Guid productId, decimal resultSum, decimal? taxPercent,
@@ -57,20 +55,18 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
                 if (product == null)
                     throw new FiscalizationException();
 
-                var vatPercent = taxPercent != null ? taxPercent.Value.TryToUInt32Parse() : 0;
+                var vatPercent = taxPercent != null ? taxPercent.Value.TryToIntParse() : 0;
 
-                var item = new ReceiptItem
+                return new ReceiptItem
                 {
                     Code = product.Ikpu,
-                    Count = amount.TryToUInt32Parse(),
+                    Count = amount.TryToIntParse(),
                     Title = product.Name,
                     Units = product.Units.TryToUlongParse(),
                     PackageCode = product.PackageCode,
-                    Price = (resultSum * 100).TryToUInt32Parse(),
+                    Price = (resultSum * 100).TryToIntParse(),
                     VatPercent = vatPercent
                 };
-
-                return item;
             }
             catch (FiscalizationException)
             {
@@ -92,13 +88,13 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
                 amount: item.Amount);
         }
 
-        private static IEnumerable<ReceiptItem> ProductItemToReceiptItem(IOrderProductItem productItem)
+        private static IEnumerable<ReceiptItem> ProductItemToReceiptItems(IOrderProductItem productItem)
         {
             var items = productItem
                 .AssignedModifiers
                 .Select(ModifierItemToReceiptItem);
 
-            var result = new List<ReceiptItem>
+            return new List<ReceiptItem>
                 {
                     ProductToReceiptItem(
                         productId: productItem.Product.Id,
@@ -106,13 +102,10 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
                         taxPercent: productItem.Product.TaxPercent,
                         amount: productItem.Amount)
                 }
-                .Union(items)
-                .AsEnumerable();
-
-            return result;
+                .Union(items);
         }
 
-        private static IEnumerable<ReceiptItem> CompoundItemToReceiptItem(IOrderCompoundItem compoundItem)
+        private static IEnumerable<ReceiptItem> CompoundItemToReceiptItems(IOrderCompoundItem compoundItem)
         {
             var primaryComponentMods = compoundItem
                 .PrimaryComponent
@@ -147,50 +140,35 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
                     amount: compoundItem.Amount));
             }
 
-            var result = components
-                .Union(items)
-                .AsEnumerable();
-            return result;
+            return components.Union(items);
         }
 
-        private static IEnumerable<ReceiptItem> ServiceItemToReceiptItem(IOrderServiceItem serviceItem)
+        private static IEnumerable<ReceiptItem> ServiceItemToReceiptItems(IOrderServiceItem serviceItem)
         {
-            var result =
-                new List<ReceiptItem>
+            return new List<ReceiptItem>
                     {
                         ProductToReceiptItem(
                             productId: serviceItem.Service.Id,
                             resultSum: serviceItem.ResultSum,
                             taxPercent: serviceItem.Service.TaxPercent,
                             amount: 1)
-                    }
-                    .AsEnumerable();
-            return result;
+                    };
         }
 
-        private static IEnumerable<ReceiptItem> RootItemToReceiptItem(IOrderRootItem orderItem)
+        private static IEnumerable<ReceiptItem> RootItemToReceiptItems(IOrderRootItem orderItem)
         {
             try
             {
                 switch (orderItem)
                 {
                     case IOrderProductItem productItem:
-                    {
-                        var result = ProductItemToReceiptItem(productItem);
-                        return result;
-                    }
+                        return ProductItemToReceiptItems(productItem);
 
                     case IOrderCompoundItem compoundItem:
-                    {
-                        var result = CompoundItemToReceiptItem(compoundItem);
-                        return result;
-                    }
+                        return CompoundItemToReceiptItems(compoundItem);
 
                     case IOrderServiceItem serviceItem:
-                    {
-                        var result = ServiceItemToReceiptItem(serviceItem);
-                        return result;
-                    }
+                        return ServiceItemToReceiptItems(serviceItem);
 
                     default:
                         Log.Warning(messageTemplate: "Был обнаружен необработанный наследник IOrderRootItem: {Type}",
