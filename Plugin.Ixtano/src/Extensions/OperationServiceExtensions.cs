@@ -11,6 +11,7 @@ namespace Plugin.Ixtano.App.Extensions
     using Resto.Front.Api.Data.Orders;
     using Resto.Front.Api.Data.Organization.Sections;
     using Resto.Front.Api.Data.Print;
+using Resto.Front.Api.Editors.Stubs;
     using Serilog;
     using System;
     using System.Xml.Linq;
@@ -117,7 +118,7 @@ namespace Plugin.Ixtano.App.Extensions
 
                 // The markup is logged only after Print returns without throwing.
                 operationService.Print(printer, document);
-                Serilog.Log.Information("Document print: {Document}", document.Markup);
+                Log.Information("Document print: {Document}", document.Markup);
             }
             catch (Exception exp)
             {
@@ -154,8 +155,8 @@ namespace Plugin.Ixtano.App.Extensions
             // with the plugin's credentials. An order that is not a delivery order stub becomes
             // null in the as cast.
             var editSession = operationService.CreateEditSession();
-            editSession.ChangeDeliveryProblemComment(comment, order as Resto.Front.Api.Editors.Stubs.IDeliveryOrderStub);
-            editSession.ChangeDeliveryProblemStatus(true, order as Resto.Front.Api.Editors.Stubs.IDeliveryOrderStub);
+            editSession.ChangeDeliveryProblemComment(comment, order as IDeliveryOrderStub);
+            editSession.ChangeDeliveryProblemStatus(true, order as IDeliveryOrderStub);
 
             operationService.SubmitChanges(Plugin.Ixtano.PluginContext.Credentials, editSession);
         }

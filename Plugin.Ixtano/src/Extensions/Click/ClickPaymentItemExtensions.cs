@@ -25,7 +25,6 @@ namespace Plugin.Ixtano.App.Extensions.Click
         /// </returns>
         public static bool CheckClickPay(this IPaymentItem paymentItem, IOrder order, IOperationService operationService)
         {
-
             try
             {
                 var resp = PluginContext.MerchantClient.GetPaymentStatus(paymentItem.Id.ToString());
@@ -53,7 +52,7 @@ namespace Plugin.Ixtano.App.Extensions.Click
                         }, operationService);
 
                         var fiscalResult = PluginContext.MerchantClient.PaymentFiscalization(order.ToFiscalRequest(resp.PaymentId));
-                        Log.Logger.Information("Fiscalization request from 'click' service? return {FiscalResult}", fiscalResult);
+                        Log.Information("Fiscalization request from 'click' service? return {FiscalResult}", fiscalResult);
                     }
                     catch (Exception ex)
                     {
