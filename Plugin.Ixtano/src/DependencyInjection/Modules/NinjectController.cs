@@ -6,18 +6,18 @@ namespace Plugin.Ixtano.App.DependencyInjection.Modules
 {
     public class NinjectController : IDisposable
     {
-        private readonly NinjectModule Module;
+        private readonly NinjectModule _module;
         public IKernel Kernel { get; private set; }
-        public NinjectController(NinjectModule modul)
+        public NinjectController(NinjectModule module)
         {
-            Module = modul;
+            _module = module;
             ResetModule();
         }
 
         public void ResetModule()
         {
             Kernel?.Dispose();
-            Kernel = new StandardKernel(Module);
+            Kernel = new StandardKernel(_module);
         }
 
         public void SetModule(NinjectModule ninjectModule)
@@ -39,7 +39,7 @@ namespace Plugin.Ixtano.App.DependencyInjection.Modules
             if (disposing)
             {
                 Kernel?.Dispose();
-                Module?.Dispose();
+                _module?.Dispose();
             }
         }
 

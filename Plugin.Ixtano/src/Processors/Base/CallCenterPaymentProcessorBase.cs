@@ -55,12 +55,12 @@ namespace Plugin.Ixtano.App.Processors.Base
                  .Select(item => item.Id)
                  .ToList();
 
-            // Every OrderChanged notification goes to OnOrderCreated, which runs both the added
+            // Every OrderChanged notification goes to OnOrderChanged, which runs both the added
             // and the deleted check.
             _subscriptions = new CompositeDisposable
             {
                 PluginContext.Notifications.OrderChanged
-                    .Subscribe(OnOrderCreated)
+                    .Subscribe(OnOrderChanged)
             };
 
             _subscriptions.Add(PluginContext.Notifications
@@ -73,7 +73,7 @@ namespace Plugin.Ixtano.App.Processors.Base
         /// It then runs the added and deleted checks in separate try blocks, so a failure in one
         /// still lets the other run. The outer catch covers the payment type lookup.
         /// </summary>
-        private void OnOrderCreated(EntityChangedEventArgs<IOrder> arg)
+        private void OnOrderChanged(EntityChangedEventArgs<IOrder> arg)
         {
             try
             {
@@ -111,15 +111,15 @@ namespace Plugin.Ixtano.App.Processors.Base
         /// show UI is chosen. The order is fetched by id, while the payment item comes from the
         /// screen context's own payment list.
         /// </summary>
-        private void OnPaymentScreenUpdated((PaymentScreenUpdatedContext order, IViewManager vm) args)
+        private void OnPaymentScreenUpdated((PaymentScreenUpdatedContext context, IViewManager vm) args)
         {
             try
             {
-                var order = PluginContext.Operations.GetOrderById(args.order.OrderId);
+                var order = PluginContext.Operations.GetOrderById(args.context.OrderId);
                 var paymentType = PluginContext.Operations.GetPaymentTypes()
                     .First(item => string.Equals(item.Name, PaymentSystemName, StringComparison.OrdinalIgnoreCase));
 
-                var paymentItem = args.order.Payments.FirstOrDefault(item => item.Type.Id == paymentType.Id);
+                var paymentItem = args.context.Payments.FirstOrDefault(item => item.Type.Id == paymentType.Id);
                 CallPaymentAdded(order, paymentItem, args.vm);
             }
             catch (Exception e)
@@ -135,7 +135,7 @@ namespace Plugin.Ixtano.App.Processors.Base
         /// </summary>
         private void CallPaymentAdded(IOrder order, IPaymentItem paymentItem, IViewManager vm = null)
         {
-            if (paymentItem is null == false)
+            if (paymentItem is not null)
             {
                 if (_addedPaymentItemIds.Contains(paymentItem.Id))
                 {
@@ -163,7 +163,7 @@ namespace Plugin.Ixtano.App.Processors.Base
             var hasPayment = order.Payments.Any(item => item.Type.Id == paymentType.Id);
 
             var value = order.GetExternalData<ClickPaymentCustomData>(key);
-            if(value != null && hasPayment == false)
+            if (value != null && hasPayment == false)
             {
                 OnPaymentDeleted(order, paymentType);
                 order.TrySetExternalData<ClickPaymentCustomData>(key, null, PluginContext.Operations);

@@ -147,16 +147,16 @@ namespace Plugin.Ixtano.App.Processors.Click
         /// </summary>
         /// <param name="deliveryOrder"></param>
         /// <param name="paymentItem"></param>
-        private bool PayWait(IDeliveryOrder deliveryOrder,IPaymentItem paymentItem)
+        private bool PayWait(IDeliveryOrder deliveryOrder, IPaymentItem paymentItem)
         {
             var waitSeconds = (int)TimeSpan.FromMinutes(
                     PluginContext.IxtanoPluginConfig.WaitingForPaymentInMinutes)
                 .TotalSeconds;
             var sleepTimeSpan = TimeSpan.FromSeconds(10);
-            var policy = Policy.HandleResult<bool>(item => !item)
+            var policy = Policy.HandleResult<bool>(paid => !paid)
                 .WaitAndRetry((int)(waitSeconds / sleepTimeSpan.TotalSeconds),
                     item => sleepTimeSpan,
-                    (restResponse, timeSpan, retryNumber, context) =>
+                    (outcome, timeSpan, retryNumber, context) =>
                     {
                         // ignored
                     });

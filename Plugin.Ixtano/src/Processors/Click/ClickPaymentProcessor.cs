@@ -86,7 +86,7 @@ namespace Plugin.Ixtano.App.Processors.Click
             try
             {
                 Exception exception = new PaymentActionCancelledException();
-                var phone = default(string);
+                string phone = null;
                 PluginContext.ViewSession.ShowView(() => PhoneKeyboardView.Generator("CLICK",
                     "Введите номер телефона для отправки ссылки на оплату", arg =>
                     {
@@ -143,7 +143,7 @@ namespace Plugin.Ixtano.App.Processors.Click
             if (order is IDeliveryOrder)
             {
                 var editSession = operationService.CreateEditSession();
-                editSession.DeletePaymentItem(paymentItem, (IOrderStub) order);
+                editSession.DeletePaymentItem(paymentItem, order);
                 editSession.SubmitChanges(operationService);
 
                 throw new PaymentActionFailedException($"Зака доставки необходимо оплачивать через оплату с типом {ClickCallCenterPaymentProcessor.PaymentName}");
@@ -165,7 +165,7 @@ namespace Plugin.Ixtano.App.Processors.Click
                 }
 
                 var editSession = operationService.CreateEditSession();
-                editSession.DeletePaymentItem(paymentItem, (IOrderStub) order);
+                editSession.DeletePaymentItem(paymentItem, order);
                 editSession.SubmitChanges(operationService);
 
                 throw new PaymentActionFailedException(

@@ -2,6 +2,7 @@ using Plugin.Ixtano.App.Extensions;
 using Plugin.Ixtano.App.Extensions.Order;
 using Plugin.Ixtano.App.Extensions.PayMe;
 using Plugin.Ixtano.App.Processors.Base;
+using Clients.PayMe.Enums;
 using Polly;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
@@ -69,8 +70,8 @@ namespace Plugin.Ixtano.App.Processors.PayMe
 
         public override void OnPaymentDeleted(IOrder order, IPaymentType paymentType)
         {
-            var order1 = PluginContext.Operations.GetOrderById(order.Id);
-            var customData = order1.GetExternalData<Models.PayMePaymentCustomData>(paymentType.Id.ToString());
+            var currentOrder = PluginContext.Operations.GetOrderById(order.Id);
+            var customData = currentOrder.GetExternalData<Models.PayMePaymentCustomData>(paymentType.Id.ToString());
             PluginContext.ReceiptClient.CancelReceipt(customData.ReceiptId);
         }
 
@@ -92,8 +93,8 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                         return;
                     }
 
-                    var receipt = PluginContext.ReceiptClient.CreateReceipt(deliveryOrder.Id.ToString(), paymentItem.Sum, deliveryOrder.ToDetail(Clients.PayMe.Enums.ReceiptType.Sell))?.Data?.Result?.Receipt;
-                    if (receipt is { State: Clients.PayMe.Enums.ReceiptState.Ok })
+                    var receipt = PluginContext.ReceiptClient.CreateReceipt(deliveryOrder.Id.ToString(), paymentItem.Sum, deliveryOrder.ToDetail(ReceiptType.Sell))?.Data?.Result?.Receipt;
+                    if (receipt is { State: ReceiptState.Ok })
                     {
                         if (PluginContext.ReceiptClient.SendSmsInvoice(receipt.Id, deliveryOrder.Phone)?.Data?.Result?.Success != true)
                         {
@@ -124,8 +125,8 @@ namespace Plugin.Ixtano.App.Processors.PayMe
             var sleepTimeSpan = TimeSpan.FromSeconds(10);
             var repeats = timeOut / (int)sleepTimeSpan.TotalSeconds;
             return Policy
-                .HandleResult<bool>(item => !item)
-                .WaitAndRetry(repeats, _ => sleepTimeSpan, (restResponse, timeSpan, retryNumber, context) => { })
+                .HandleResult<bool>(paid => !paid)
+                .WaitAndRetry(repeats, _ => sleepTimeSpan, (outcome, timeSpan, retryNumber, context) => { })
                 .Execute(() => paymentItem.CheckPayMePay(deliveryOrder, receiptId));
         }
     }

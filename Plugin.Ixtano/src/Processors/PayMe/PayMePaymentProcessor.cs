@@ -1,4 +1,5 @@
 using Clients.PayMe.Enums;
+using Awesome.Iiko.ViewSession.Helpers;
 using Plugin.Ixtano.App.Extensions;
 using Plugin.Ixtano.App.Extensions.Order;
 using Plugin.Ixtano.App.Extensions.PayMe;
@@ -26,10 +27,6 @@ namespace Plugin.Ixtano.App.Processors.PayMe
     internal sealed class PayMePaymentProcessor : MarshalByRefObject, IPaymentProcessor
     {
         public const string PaymentKey = "paymepay";
-
-        public PayMePaymentProcessor()
-        {
-        }
 
         public override object InitializeLifetimeService()
         {
@@ -77,7 +74,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
 
             try
             {
-                var exception = (Exception)new PaymentActionCancelledException();
+                Exception exception = new PaymentActionCancelledException();
                 string phone = null;
                 PluginContext.ViewSession.ShowView(() => PhoneKeyboardView.Generator(
                     "PAYME",
@@ -140,7 +137,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
             {
                 var sendSmsInvoice = !string.IsNullOrWhiteSpace(customData?.Data?.Phone);
                 var receipt = PluginContext.ReceiptClient.CreateReceipt(order.Id.ToString(), paymentItem.Sum, order.ToDetail(ReceiptType.Sell))?.Data?.Result?.Receipt;
-                if (receipt is { State: Clients.PayMe.Enums.ReceiptState.Ok })
+                if (receipt is { State: ReceiptState.Ok })
                 {
                     PluginContext.Operations.AddNotificationMessage("Оплата успешно создана.", TimeSpan.FromSeconds(5));
 
@@ -181,9 +178,9 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                     return;
                 }
 
-                var editSession1 = operationService.CreateEditSession();
-                editSession1.DeletePaymentItem(paymentItem, order);
-                editSession1.SubmitChanges(operationService);
+                var editSession = operationService.CreateEditSession();
+                editSession.DeletePaymentItem(paymentItem, order);
+                editSession.SubmitChanges(operationService);
                 throw new PaymentActionFailedException("Не удалось провести операцию.\nПовторите позже или выберите другой тип оплаты.");
             }
             catch (PaymentActionCancelledException)
@@ -225,7 +222,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
             try
             {
                 var receipt = PluginContext.ReceiptClient.CancelReceipt(customData.ReceiptId)?.Data?.Result?.Receipt;
-                if (receipt?.State != Clients.PayMe.Enums.ReceiptState.CancelledByUser)
+                if (receipt?.State != ReceiptState.CancelledByUser)
                 {
                     throw new PaymentActionFailedException("Не удалось выполнить возврат средств, повторите запрос позже.");
                 }
@@ -256,7 +253,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
             var customData = order.GetExternalData<PayMePaymentCustomData>(paymentItem.Id.ToString());
             try
             {
-                var exception = (Exception)new PaymentActionCancelledException();
+                Exception exception = new PaymentActionCancelledException();
                 GuestQrCodeView guestQrCodeView = null;
                 string qrValue = PluginContext.PayMeConfig.GetPayLink(customData.ReceiptId);
                 var description = "Отсканируйте QR-код для\u00A0оплаты PayMe";
@@ -267,7 +264,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                     {
                         try
                         {
-                            if (Awesome.Iiko.ViewSession.Helpers.ScreenHelper.GetScreen(item => !item.Primary) != null)
+                            if (ScreenHelper.GetScreen(item => !item.Primary) != null)
                             {
                                 guestQrCodeView = GuestQrCodeView.Generator() as GuestQrCodeView;
                                 guestQrCodeView.Show();
@@ -278,7 +275,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                                 Log.Information("There is no guest screen, a second monitor is required to display the QR-code");
                             }
                         }
-                        catch(Exception e)
+                        catch (Exception e)
                         {
                             Log.Information("Гостевое окно не удалось вывести: {ErrorMEssage}", e.Message);
                         }
