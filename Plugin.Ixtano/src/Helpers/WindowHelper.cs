@@ -9,7 +9,7 @@ namespace Plugin.Ixtano.App.Helpers
         /// <summary>
         /// Ставит окно на рабочую область экрана и разворачивает его там.
         /// </summary>
-        public static void LeftWindow(Window window, Screen screen)
+        public static void MaximizeOnScreen(Window window, Screen screen)
         {
             if (screen == null)
             {

@@ -15,7 +15,7 @@ namespace Plugin.Ixtano.App.Wpf.Models.Configs
     {
         private readonly IViewManager _viewManager;
         private readonly ClickConfig _clickConfig;
-        private readonly IxtanoPluginConfig _IxtanoPluginConfig;
+        private readonly IxtanoPluginConfig _ixtanoPluginConfig;
 
         public string Server
         {
@@ -84,12 +84,12 @@ namespace Plugin.Ixtano.App.Wpf.Models.Configs
 
         public int WaitingForPaymentInMinutes
         {
-            get => _IxtanoPluginConfig.WaitingForPaymentInMinutes;
+            get => _ixtanoPluginConfig.WaitingForPaymentInMinutes;
             set
             {
-                if (_IxtanoPluginConfig.WaitingForPaymentInMinutes != value)
+                if (_ixtanoPluginConfig.WaitingForPaymentInMinutes != value)
                 {
-                    _IxtanoPluginConfig.WaitingForPaymentInMinutes = value;
+                    _ixtanoPluginConfig.WaitingForPaymentInMinutes = value;
                     OnPropertyChanged();
                 }
             }
@@ -100,7 +100,7 @@ namespace Plugin.Ixtano.App.Wpf.Models.Configs
         public ClickConfiguratorModel(IViewManager viewManager)
         {
             _clickConfig = ClickConfigHelper.Load();
-            _IxtanoPluginConfig = IxtanoPluginConfigHelper.Load();
+            _ixtanoPluginConfig = IxtanoPluginConfigHelper.Load();
             _viewManager = viewManager;
         }
 
@@ -114,9 +114,9 @@ namespace Plugin.Ixtano.App.Wpf.Models.Configs
                     PluginContext.AppCache.Remove("ClickConfig");
                     PluginContext.AppCache.Add("ClickConfig", _clickConfig, DateTimeOffset.Now.AddMinutes(1));
 
-                    IxtanoPluginConfigHelper.Save(_IxtanoPluginConfig);
+                    IxtanoPluginConfigHelper.Save(_ixtanoPluginConfig);
                     PluginContext.AppCache.Remove("IxtanoPluginConfig");
-                    PluginContext.AppCache.Add("IxtanoPluginConfig", _IxtanoPluginConfig, DateTimeOffset.Now.AddMinutes(1));
+                    PluginContext.AppCache.Add("IxtanoPluginConfig", _ixtanoPluginConfig, DateTimeOffset.Now.AddMinutes(1));
 
                     PluginContext.ViewSession.Close();
                 });
@@ -132,7 +132,7 @@ namespace Plugin.Ixtano.App.Wpf.Models.Configs
                     return false;
                 }
 
-                if (_IxtanoPluginConfig == null)
+                if (_ixtanoPluginConfig == null)
                 {
                     return false;
                 }

@@ -113,7 +113,7 @@ namespace Plugin.Ixtano.App.Wpf.Models.Configs
         {
             try
             {
-                var client = new MenuItemsClient((IIxtanoConfig)_ixtanoConfig, Log.Logger, PluginContext.AppCache);
+                var client = new MenuItemsClient(_ixtanoConfig, Log.Logger, PluginContext.AppCache);
                 if (client.GetMenuItems().Any())
                 {
                     AccessMenuItems = AccessStatus.Success;

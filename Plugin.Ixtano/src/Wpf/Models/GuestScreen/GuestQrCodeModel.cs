@@ -62,11 +62,7 @@ namespace Plugin.Ixtano.App.Wpf.Models.GuestScreen
             }
         }
 
-        public GuestQrCodeModel()
-        {
-        }
-
-        private DrawingImage SetQrCode(string plainText, string qrColorHex, string backgroundColorHex)
+        private DrawingImage CreateQrCode(string plainText, string qrColorHex, string backgroundColorHex)
         {
             var qrCode = new QRCodeGenerator()
                 .CreateQrCode(plainText, QRCodeGenerator.ECCLevel.L);
@@ -84,8 +80,8 @@ namespace Plugin.Ixtano.App.Wpf.Models.GuestScreen
         {
             Title = title;
             Description = description;
-            SetBackGroundColor(Color.FromArgb(255, 0, 0, 0));
-            QrCodeSource = SetQrCode(qrValue, "#FFFFFFFF", "#FF000000");
+            SetBackGroundColor(Colors.Black);
+            QrCodeSource = CreateQrCode(qrValue, "#FFFFFFFF", "#FF000000");
         }
 
         public void SetSuccessState(string title, string description, string qrValue)
@@ -93,7 +89,7 @@ namespace Plugin.Ixtano.App.Wpf.Models.GuestScreen
             Title = title;
             Description = description;
             SetBackGroundColor(Color.FromArgb(255, 0, 176, 118));
-            QrCodeSource = SetQrCode(qrValue, "#FFFFFFFF", "#FF00B076");
+            QrCodeSource = CreateQrCode(qrValue, "#FFFFFFFF", "#FF00B076");
         }
 
         public void SetFailState(string title, string description, string qrValue)
@@ -101,7 +97,7 @@ namespace Plugin.Ixtano.App.Wpf.Models.GuestScreen
             Title = title;
             Description = description;
             SetBackGroundColor(Color.FromArgb(255, 213, 69, 69));
-            QrCodeSource = SetQrCode(qrValue, "#FFFFFFFF", "#FFD54545");
+            QrCodeSource = CreateQrCode(qrValue, "#FFFFFFFF", "#FFD54545");
         }
     }
 }

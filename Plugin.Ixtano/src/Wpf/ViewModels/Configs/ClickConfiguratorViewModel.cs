@@ -6,7 +6,7 @@ namespace Plugin.Ixtano.App.Wpf.ViewModels.Configs
 {
     internal class ClickConfiguratorViewModel : BaseViewModel
     {
-        public ClickConfiguratorModel Model => base.Model as ClickConfiguratorModel;
+        public new ClickConfiguratorModel Model => base.Model as ClickConfiguratorModel;
 
         public string Server
         {

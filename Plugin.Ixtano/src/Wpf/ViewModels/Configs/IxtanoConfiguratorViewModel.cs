@@ -6,7 +6,7 @@ namespace Plugin.Ixtano.App.Wpf.ViewModels.Configs
 {
     internal sealed class IxtanoConfiguratorViewModel : BaseViewModel
     {
-        public IxtanoConfiguratorModel Model => base.Model as IxtanoConfiguratorModel;
+        public new IxtanoConfiguratorModel Model => base.Model as IxtanoConfiguratorModel;
 
         public string MenuUrl
         {

@@ -7,7 +7,7 @@ namespace Plugin.Ixtano.App.Wpf.ViewModels.Configs
 {
     internal sealed class PayMeConfiguratorViewModel : BaseViewModel
     {
-        public PayMeConfiguratorModel Model => base.Model as PayMeConfiguratorModel;
+        public new PayMeConfiguratorModel Model => base.Model as PayMeConfiguratorModel;
 
         public string Server
         {

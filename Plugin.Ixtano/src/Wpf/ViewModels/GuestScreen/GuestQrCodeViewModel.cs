@@ -29,7 +29,7 @@ namespace Plugin.Ixtano.App.Wpf.ViewModels.GuestScreen
         public SolidColorBrush BackGroundColorBrush
         {
             get => Model?.BackGroundColorBrush ??
-                   new SolidColorBrush(Color.FromArgb(255, 0, 0, 0));
+                   new SolidColorBrush(Colors.Black);
 
             set => Model.BackGroundColorBrush = value;
         }

@@ -23,7 +23,7 @@ namespace Plugin.Ixtano.App.Wpf.Views.GuestScreen
             Loaded += (sender, e) =>
             {
                 WindowState = WindowState.Normal;
-                WindowHelper.LeftWindow(this, ScreenHelper.GetScreenWithNumber(1)); // - Значимое число
+                WindowHelper.MaximizeOnScreen(this, ScreenHelper.GetScreenWithNumber(1)); // - Значимое число
             };
         }
 
