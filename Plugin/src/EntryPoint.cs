@@ -19,9 +19,6 @@ namespace Plugin
     public sealed class EntryPoint : IFrontPlugin
     {
         private const int LicenseModuleId = 21016318;
-        private const string plugin_name = "iiko-ixtano";
-        private const string version = "0.5.1";
-        private const string release_type = "dev";
 
         private readonly Stack<IDisposable> subscriptions = new Stack<IDisposable>();
 
@@ -36,7 +33,7 @@ namespace Plugin
                 ViewSession.Initialize();
                 Main.Run(subscriptions);
                 Log.Warning("Start project:{ProjectName}, version:{ReleaseVersion}, env:{ReleaseType}",
-                    plugin_name, version, release_type);
+                    Consts.ProjectName, Consts.ReleaseVersion, Consts.ReleaseType);
             }
             catch (Exception exception)
             {
@@ -53,24 +50,24 @@ namespace Plugin
         private static void InitializeLogger()
         {
             Log.Logger = new LoggerConfiguration()
-                .Enrich.WithProperty("ProjectName", plugin_name)
-                .Enrich.WithProperty("SourceName", "plugin")
-                .Enrich.WithProperty("ReleaseVersion", version)
-                .Enrich.WithProperty("ReleaseType", release_type)
+                .Enrich.WithProperty("ProjectName", Consts.ProjectName)
+                .Enrich.WithProperty("SourceName", Consts.SourceName)
+                .Enrich.WithProperty("ReleaseVersion", Consts.ReleaseVersion)
+                .Enrich.WithProperty("ReleaseType", Consts.ReleaseType)
                 .WriteTo.Sentry(item =>
                 {
                     item.Dsn = "https://00000000000000000000000000000000@sentry.example/1";
                     item.SendDefaultPii = true;
                     item.StackTraceMode = StackTraceMode.Enhanced;
                     item.MaxBreadcrumbs = 300;
-                    item.Environment = release_type;
-                    item.Release = version;
+                    item.Environment = Consts.ReleaseType;
+                    item.Release = Consts.ReleaseVersion;
                     item.MinimumBreadcrumbLevel = LogEventLevel.Information;
                     item.MinimumEventLevel = LogEventLevel.Warning;
-                    item.DefaultTags.Add("ProjectName", plugin_name);
-                    item.DefaultTags.Add("SourceName", "plugin");
-                    item.DefaultTags.Add("ReleaseVersion", version);
-                    item.DefaultTags.Add("ReleaseType", release_type);
+                    item.DefaultTags.Add("ProjectName", Consts.ProjectName);
+                    item.DefaultTags.Add("SourceName", Consts.SourceName);
+                    item.DefaultTags.Add("ReleaseVersion", Consts.ReleaseVersion);
+                    item.DefaultTags.Add("ReleaseType", Consts.ReleaseType);
                     AddIikoTags(item);
                 })
                 .WriteTo.IikoSink()
