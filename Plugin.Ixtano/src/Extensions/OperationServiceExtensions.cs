@@ -11,7 +11,7 @@ namespace Plugin.Ixtano.App.Extensions
     using Resto.Front.Api.Data.Orders;
     using Resto.Front.Api.Data.Organization.Sections;
     using Resto.Front.Api.Data.Print;
-using Resto.Front.Api.Editors.Stubs;
+    using Resto.Front.Api.Editors.Stubs;
     using Serilog;
     using System;
     using System.Xml.Linq;

@@ -4,7 +4,6 @@ using Plugin.Ixtano.App.Models;
 using Polly;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
-using Resto.Front.Api.Editors.Stubs;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Extensions;
 using Serilog;

@@ -146,13 +146,13 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
         private static IEnumerable<ReceiptItem> ServiceItemToReceiptItems(IOrderServiceItem serviceItem)
         {
             return new List<ReceiptItem>
-                    {
-                        ProductToReceiptItem(
-                            productId: serviceItem.Service.Id,
-                            resultSum: serviceItem.ResultSum,
-                            taxPercent: serviceItem.Service.TaxPercent,
-                            amount: 1)
-                    };
+                {
+                    ProductToReceiptItem(
+                        productId: serviceItem.Service.Id,
+                        resultSum: serviceItem.ResultSum,
+                        taxPercent: serviceItem.Service.TaxPercent,
+                        amount: 1)
+                };
         }
 
         private static IEnumerable<ReceiptItem> RootItemToReceiptItems(IOrderRootItem orderItem)

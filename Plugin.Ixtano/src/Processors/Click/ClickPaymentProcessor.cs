@@ -15,7 +15,6 @@ using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
-using Resto.Front.Api.Editors.Stubs;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Extensions;
 using Resto.Front.Api.UI;

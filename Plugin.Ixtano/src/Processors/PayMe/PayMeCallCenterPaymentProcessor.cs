@@ -1,8 +1,8 @@
+using Clients.PayMe.Enums;
 using Plugin.Ixtano.App.Extensions;
 using Plugin.Ixtano.App.Extensions.Order;
 using Plugin.Ixtano.App.Extensions.PayMe;
 using Plugin.Ixtano.App.Processors.Base;
-using Clients.PayMe.Enums;
 using Polly;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;

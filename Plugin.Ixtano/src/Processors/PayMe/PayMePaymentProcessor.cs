@@ -1,5 +1,5 @@
-using Clients.PayMe.Enums;
 using Awesome.Iiko.ViewSession.Helpers;
+using Clients.PayMe.Enums;
 using Plugin.Ixtano.App.Extensions;
 using Plugin.Ixtano.App.Extensions.Order;
 using Plugin.Ixtano.App.Extensions.PayMe;

@@ -1,5 +1,4 @@
 using Clients.Ixtano.Clients;
-using Clients.Ixtano.Interfaces;
 using Clients.Ixtano.Models;
 using LazyCache;
 using Plugin.Ixtano.App.Helpers;
